@@ -1,0 +1,147 @@
+using Microsoft.Win32;
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace Talrelor.Deployment
+{
+    /// <summary>
+    /// Wraps an open package handle. Calling Dispose before OpenPackage throws, because m_handle is
+    /// still null.
+    /// </summary>
+    public class Installer : IDisposable
+    {
+        public Installer()
+        { }
+
+        #region public functions
+
+        public void OpenPackage(String package)
+        {
+            IntPtr hDb;
+            // UI level 2 selects no UI. This setting is process-wide, so it also affects later
+            // installer calls.
+            int buttons = 2;
+            SetInternalUI(buttons, IntPtr.Zero);
+            MsiOpenPackage(package, out hDb);
+            m_handle = new MsiHandle(hDb);
+        }
+
+        /// <summary>
+        /// Hands the raw handle to the caller, who must close it.
+        /// </summary>
+        public static void OpenPackage(String package, out IntPtr handle)
+        {
+            int buttons = 2;
+            SetInternalUI(buttons, IntPtr.Zero);
+            MsiOpenPackage(package, out handle);
+        }
+
+
+        public static void SetInternalUI(int uiLevel, IntPtr window)
+        {
+            MsiSetInternalUI(uiLevel, window );
+        }
+
+        /// <summary>
+        /// The buffer and length are 1024 characters, so a longer property value does not fit.
+        /// </summary>
+        public String GetProperty(string propertyName)
+        {
+            StringBuilder value = new StringBuilder(MaxPathLength);
+            int length = MaxPathLength;
+            MsiGetProperty(m_handle.Handle, propertyName, value, ref length);
+            return value.ToString();
+        }
+
+        public void SetProperty(string propertyName, string propertyValue)
+        {
+            MsiSetProperty(m_handle.Handle, propertyName, propertyValue);
+        }
+
+        /// <summary>
+        /// Opens the package without UI, reads one property and closes the handle before returning.
+        /// </summary>
+        public static string GetProductProperty(string package, string property)
+        {
+            IntPtr hDb;
+            OpenPackage(package, out hDb);
+            MsiHandle m_handle = new MsiHandle(hDb);
+            
+            int propValueLength = MaxPathLength;
+            StringBuilder propertyValue = new StringBuilder(propValueLength);
+
+            MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+
+            m_handle.Dispose();
+
+            return propertyValue.ToString() ;
+        }
+
+        /// <summary>
+        /// Installs with no UI and returns the Windows Installer status, where 0 means success.
+        /// </summary>
+        public static UInt32 InstallProduct(string packagePath, string commandLine)
+        {
+            SetInternalUI(2, IntPtr.Zero);
+            UInt32 hr = MsiInstallProduct(packagePath, commandLine);
+            return hr;
+        }
+
+        #endregion
+
+        #region DLL Imports
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        static extern UInt32 MsiOpenPackage(string package, out IntPtr handle);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        static extern UInt32 MsiSetInternalUI(int uiLevel, IntPtr handle);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        static extern int MsiGetProperty(IntPtr handle, string szName,
+                [Out] StringBuilder szValueBuf, ref int pchValueBuf);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        static extern int MsiSetProperty(IntPtr handle, string szName, string szValue);
+
+        [DllImport("msi.dll", CharSet = CharSet.Auto)]
+        static extern UInt32 MsiGetProductProperty(IntPtr product, string property, StringBuilder val, ref int valueLength);
+
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        static extern UInt32 MsiInstallProduct(string packageName, string commandLine);
+        #endregion
+
+        #region private stuff
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        private void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                GC.SuppressFinalize(this);
+                m_handle.Dispose();
+            }
+        }
+
+        
+        #endregion
+
+        #region constants
+
+        public const string MSI_DLL = "msi.dll";
+        public const int MaxPathLength = 1024;
+
+        #endregion
+
+        #region member variables
+
+        private MsiHandle m_handle;
+
+        #endregion
+    }
+}
