@@ -3,6 +3,7 @@ using System.Collections;
 using System.Threading;
 using System.IO;
 using System.Windows.Forms;
+using Talrelor.Deployment;
 using Talrelor.DeploymentManager.Properties;
 
 namespace Talrelor.DeploymentManager {
