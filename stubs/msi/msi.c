@@ -4,12 +4,15 @@
  * It exports the msi.dll functions that the programs' Database, View, Record and MsiHandle
  * classes call while scanning packages, with the same names and the same string form:
  * their DllImports say CharSet.Auto, which Mono on Linux passes as UTF-8 (char *) and binds to
- * the undecorated name. Each call hands on to Debian's libmsi (msitools). Handles are small
- * integers indexing a table of libmsi objects; results are Windows error codes.
+ * the undecorated name. Each call hands on to Debian's libmsi (msitools); a transform is read
+ * with libgsf, which libmsi itself uses. Handles are small integers indexing a table of libmsi
+ * objects; results are Windows error codes.
  */
 #include <stdint.h>
 #include <string.h>
+#include <stdlib.h>
 #include <libmsi.h>
+#include <gsf/gsf.h>
 
 #define ERROR_SUCCESS           0
 #define ERROR_INVALID_HANDLE    6
@@ -84,138 +87,213 @@ unsigned int MsiOpenDatabase(const char *path, const char *persist, MSIHANDLE *d
     db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, &err);
     if (!db)
         return error_code(err, ERROR_OPEN_FAILED);
-    /* Kept for MsiDatabaseApplyTransform, which reads the package again. */
-    g_object_set_data_full(G_OBJECT(db), "path", g_strdup(path), g_free);
     *database = alloc_handle(db);
     return ERROR_SUCCESS;
 }
 
-static LibmsiQuery *run_query(LibmsiDatabase *db, const char *sql, LibmsiRecord *params)
-{
-    LibmsiQuery *q = libmsi_query_new(db, sql, NULL);
-    if (q && !libmsi_query_execute(q, params, NULL))
-        g_clear_object(&q);
-    return q;
-}
-
-/* Primary key values of a row, joined by tabs as _TransformView's Row column holds them. */
-static char *row_key(LibmsiRecord *row, guint nkeys)
-{
-    GString *key = g_string_new(NULL);
-    for (guint i = 1; i <= nkeys; i++) {
-        char *s = libmsi_record_get_string(row, i);
-        g_string_append_printf(key, "%s%s", i > 1 ? "\t" : "", s ? s : "");
-        g_free(s);
-    }
-    return g_string_free(key, FALSE);
-}
-
 static void add_view_row(LibmsiQuery *insert, const char *table, const char *column,
-                         const char *row, const char *data, const char *current)
+                         const char *row, const char *data)
 {
-    const char *values[] = { table, column, row, data, current };
+    const char *values[] = { table, column, row, data };
     LibmsiRecord *rec = libmsi_record_new(5);
-    for (guint i = 0; i < 5; i++)
+    for (guint i = 0; i < 4; i++)
         if (values[i])
             libmsi_record_set_string(rec, i + 1, values[i]);
     libmsi_query_execute(insert, rec, NULL);
     g_object_unref(rec);
 }
 
-/* Fills the temporary _TransformView table of db with what the transform would change,
- * found by applying it to a second copy of the package and comparing the two, table by table:
- * a changed or added cell gives its column, Data and Current; an added row also an INSERT
- * line, a removed row a DELETE line, a new table a CREATE line. db itself is left unchanged. */
+#define TABLE_MARK "\xe4\xa1\x80"    /* U+4840, which starts a table's stream name */
+
+/* A stream name of the transform's storage back to text (the table mark left off): each
+ * character in 0x3800-0x483f packs one or two name characters. */
+static char *decode_name(const char *in)
+{
+    static const char mime[] = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz._";
+    GString *out = g_string_new(NULL);
+    for (; *in; in = g_utf8_next_char(in)) {
+        gunichar c = g_utf8_get_char(in);
+        if (c >= 0x3800 && c < 0x4800)
+            g_string_append_c(g_string_append_c(out, mime[(c - 0x3800) & 0x3f]), mime[(c - 0x3800) >> 6]);
+        else if (c >= 0x4800 && c < 0x4840)
+            g_string_append_c(out, mime[c - 0x4800]);
+        else
+            g_string_append_unichar(out, c);
+    }
+    return g_string_free(out, FALSE);
+}
+
+/* The stream of the transform's table of that name, read whole; NULL if there is none. */
+static guint8 *read_table(GsfInfile *stg, const char *table, gsize *size)
+{
+    guint8 *data = NULL;
+    *size = 0;
+    for (int i = 0; !data && i < gsf_infile_num_children(stg); i++) {
+        const char *stream = gsf_infile_name_by_index(stg, i);
+        char *name = strncmp(stream, TABLE_MARK, 3) == 0 ? decode_name(stream + 3) : NULL;
+        if (g_strcmp0(name, table) == 0) {
+            GsfInput *in = gsf_infile_child_by_index(stg, i);
+            *size = gsf_input_size(in);
+            data = g_malloc(*size + 1);
+            gsf_input_read(in, *size, data);
+            g_object_unref(in);
+        }
+        g_free(name);
+    }
+    return data;
+}
+
+static guint get_le(const guint8 *p, guint n)
+{
+    guint v = 0;
+    while (n--)
+        v = v << 8 | p[n];
+    return v;
+}
+
+/* Fills the temporary _TransformView table of db with the changes the transform holds, as
+ * Windows Installer does for MSITRANSFORM_ERROR_VIEWTRANSFORM: one line per changed or inserted
+ * cell (Table, Column, Row = key values joined by tabs, Data), an INSERT or DELETE line per
+ * added or removed row, a CREATE or DROP line per added or removed table. db itself is left
+ * unchanged, and Current stays null. The transform is read here because libmsi 0.101 looks its
+ * tables up under mangled names; rows of tables the package lacks are not shown. */
 static unsigned int view_transform(LibmsiDatabase *db, const char *transform)
 {
+    GsfInput *file = gsf_input_stdio_new(transform, NULL);
+    GsfInfile *stg = file ? gsf_infile_msole_new(file, NULL) : NULL;
     GError *err = NULL;
-    LibmsiDatabase *copy;
-    LibmsiQuery *tables, *insert;
-    LibmsiRecord *t;
+    LibmsiQuery *q, *insert;
+    guint8 *pool, *text;
+    gsize npool, ntext, off = 0;
+    GPtrArray *strings;
+    guint codepage, strref;
 
-    copy = libmsi_database_new(g_object_get_data(G_OBJECT(db), "path"),
-                               LIBMSI_DB_FLAGS_READONLY, NULL, &err);
-    if (!copy)
-        return error_code(err, ERROR_OPEN_FAILED);
-    if (!libmsi_database_apply_transform(copy, transform, &err)) {
-        g_object_unref(copy);
-        return error_code(err, ERROR_FUNCTION_FAILED);
+    if (file)
+        g_object_unref(file);
+    if (!stg)
+        return ERROR_OPEN_FAILED;
+    pool = read_table(stg, "_StringPool", &npool);
+    text = read_table(stg, "_StringData", &ntext);
+    if (!pool || !text || npool < 4) {
+        g_free(pool), g_free(text), g_object_unref(stg);
+        return ERROR_FUNCTION_FAILED;
     }
-    tables = run_query(db, "CREATE TABLE `_TransformView` (`Table` CHAR(0) NOT NULL TEMPORARY, "
-                       "`Column` CHAR(0) NOT NULL TEMPORARY, `Row` CHAR(0) TEMPORARY, "
-                       "`Data` CHAR(0) TEMPORARY, `Current` CHAR(0) TEMPORARY "
-                       "PRIMARY KEY `Table`, `Column`, `Row`) HOLD", NULL);
-    g_clear_object(&tables);
+    /* String n (from 1) is the nth length in the pool, in the codepage its header names. */
+    codepage = get_le(pool, 2) | (get_le(pool + 2, 2) & 0x7fff) << 16;
+    strref = pool[3] & 0x80 ? 3 : 2;
+    strings = g_ptr_array_new_with_free_func(g_free);
+    g_ptr_array_add(strings, NULL);
+    for (gsize i = 4; i + 4 <= npool; i += 4) {
+        gsize len = MIN(get_le(pool + i, 2), ntext - off);
+        char *s = codepage && codepage != 65001 ? NULL : g_strndup((char *)text + off, len);
+        if (!s) {
+            char *cp = g_strdup_printf("CP%u", codepage);
+            s = g_convert((char *)text + off, len, "UTF-8", cp, NULL, NULL, NULL);
+            g_free(cp);
+        }
+        g_ptr_array_add(strings, s ? s : g_strndup((char *)text + off, len));
+        off += len;
+    }
+
+    q = libmsi_query_new(db, "CREATE TABLE `_TransformView` (`Table` CHAR(0) NOT NULL TEMPORARY, "
+                         "`Column` CHAR(0) NOT NULL TEMPORARY, `Row` CHAR(0) TEMPORARY, "
+                         "`Data` CHAR(0) TEMPORARY, `Current` CHAR(0) TEMPORARY "
+                         "PRIMARY KEY `Table`, `Column`, `Row`) HOLD", NULL);
+    if (q) {
+        libmsi_query_execute(q, NULL, NULL);
+        g_object_unref(q);
+    }
     insert = libmsi_query_new(db, "INSERT INTO `_TransformView` (`Table`, `Column`, `Row`, "
                               "`Data`, `Current`) VALUES (?, ?, ?, ?, ?) TEMPORARY", &err);
-    if (!insert) {
-        g_object_unref(copy);
-        return error_code(err, ERROR_FUNCTION_FAILED);
-    }
 
-    tables = run_query(copy, "SELECT `Name` FROM `_Tables`", NULL);
-    while (tables && (t = libmsi_query_fetch(tables, NULL))) {
-        char *name = libmsi_record_get_string(t, 1);
-        char *sql = g_strdup_printf("SELECT * FROM `%s`", name);
-        LibmsiRecord *keys = libmsi_database_get_primary_keys(copy, name, NULL);
+    for (int c = 0; insert && c < gsf_infile_num_children(stg); c++) {
+        const char *stream = gsf_infile_name_by_index(stg, c);
+        char *table = strncmp(stream, TABLE_MARK, 3) == 0 ? decode_name(stream + 3) : NULL;
+        char *sql = g_strdup_printf("SELECT * FROM `%s`", table);
+        LibmsiQuery *tq = table && table[0] != '_' ? libmsi_query_new(db, sql, NULL) : NULL;
+        LibmsiRecord *names = tq ? libmsi_query_get_column_info(tq, LIBMSI_COL_INFO_NAMES, NULL) : NULL;
+        LibmsiRecord *types = tq ? libmsi_query_get_column_info(tq, LIBMSI_COL_INFO_TYPES, NULL) : NULL;
+        LibmsiRecord *keys = tq ? libmsi_database_get_primary_keys(db, table, NULL) : NULL;
+        guint ncols = names ? libmsi_record_get_field_count(names) : 0;
         guint nkeys = keys ? libmsi_record_get_field_count(keys) : 0;
-        LibmsiQuery *newq = run_query(copy, sql, NULL), *oldq = run_query(db, sql, NULL);
-        LibmsiRecord *names = newq ? libmsi_query_get_column_info(newq, LIBMSI_COL_INFO_NAMES, NULL) : NULL;
-        GHashTable *old = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_object_unref);
-        LibmsiRecord *row;
-        GHashTableIter it;
-        gpointer key;
+        gsize size, n = 0;
+        guint8 *rows = table ? read_table(stg, table, &size) : NULL;
 
-        if (!oldq)
-            add_view_row(insert, name, "CREATE", NULL, NULL, NULL);
-        while (oldq && (row = libmsi_query_fetch(oldq, NULL)))
-            g_hash_table_insert(old, row_key(row, nkeys), row);
-        while (names && (row = libmsi_query_fetch(newq, NULL))) {
-            char *k = row_key(row, nkeys);
-            LibmsiRecord *was = g_hash_table_lookup(old, k);
-            if (!was)
-                add_view_row(insert, name, "INSERT", k, NULL, NULL);
-            for (guint i = nkeys + 1; i <= libmsi_record_get_field_count(row); i++) {
-                char *col = libmsi_record_get_string(names, i);
-                char *now = libmsi_record_get_string(row, i);
-                char *then = was ? libmsi_record_get_string(was, i) : NULL;
-                if (g_strcmp0(now, then) != 0)
-                    add_view_row(insert, name, col, k, now, then);
-                g_free(col), g_free(now), g_free(then);
+        /* Each row: a 16-bit mask, then its fields. Mask bit 0 set: an inserted row with as
+         * many leading fields as the high byte says; else the keys plus the fields whose bits
+         * are set; a zero mask deletes the row. */
+        while (rows && n + 2 <= size && (ncols || !strcmp(table, "_Tables"))) {
+            guint mask = get_le(rows + n, 2);
+            char *value[32] = { NULL }, *key;
+            GString *k = g_string_new(NULL);
+            guint i, count = mask & 1 ? MIN(mask >> 8, ncols) : ncols;
+
+            n += 2;
+            if (!ncols) {       /* a table the transform adds or removes */
+                guint id = n + strref <= size ? get_le(rows + n, strref) : 0;
+                add_view_row(insert, id < strings->len ? g_ptr_array_index(strings, id) : "",
+                             mask ? "CREATE" : "DROP", NULL, NULL);
+                n += strref;
+                g_string_free(k, TRUE);
+                continue;
             }
-            g_hash_table_remove(old, k);
-            g_free(k);
-            g_object_unref(row);
+            for (i = 0; i < count && i < G_N_ELEMENTS(value); i++) {
+                char *type = libmsi_record_get_string(types, i + 1);
+                gboolean str = strchr("sSlL", type[0]) != NULL;
+                gboolean narrow = type[0] == 'v' || type[0] == 'V' || atoi(type + 1) <= 2;
+                guint width = str ? strref : narrow ? 2 : 4;
+                g_free(type);
+                if (!(mask & 1) && i >= nkeys && !(mask & 1u << i))
+                    continue;
+                if (n + width > size)
+                    break;
+                guint v = get_le(rows + n, width);
+                n += width;
+                if (str)
+                    value[i] = g_strdup(v < strings->len ? g_ptr_array_index(strings, v) : NULL);
+                else if (v)
+                    value[i] = g_strdup_printf("%d", width == 2 ? (int)v - 0x8000 : (int)(v - 0x80000000u));
+            }
+            for (i = 0; i < nkeys; i++)
+                g_string_append_printf(k, "%s%s", i ? "\t" : "", value[i] ? value[i] : "");
+            key = g_string_free(k, FALSE);
+            if (mask & 1 || !mask)
+                add_view_row(insert, table, mask ? "INSERT" : "DELETE", key, NULL);
+            for (i = nkeys; mask && i < count && i < G_N_ELEMENTS(value); i++)
+                if (mask & 1 || mask & 1u << i) {
+                    char *column = libmsi_record_get_string(names, i + 1);
+                    add_view_row(insert, table, column, key, value[i]);
+                    g_free(column);
+                }
+            for (i = 0; i < G_N_ELEMENTS(value); i++)
+                g_free(value[i]);
+            g_free(key);
         }
-        g_hash_table_iter_init(&it, old);
-        while (g_hash_table_iter_next(&it, &key, NULL))
-            add_view_row(insert, name, "DELETE", key, NULL, NULL);
-        g_hash_table_unref(old);
+        g_free(rows), g_free(sql), g_free(table);
         if (names) g_object_unref(names);
-        if (newq) g_object_unref(newq);
-        if (oldq) g_object_unref(oldq);
+        if (types) g_object_unref(types);
         if (keys) g_object_unref(keys);
-        g_free(sql), g_free(name);
-        g_object_unref(t);
+        if (tq) g_object_unref(tq);
     }
-    if (tables) g_object_unref(tables);
+    g_ptr_array_unref(strings);
+    g_free(pool), g_free(text);
+    g_object_unref(stg);
+    if (!insert)
+        return error_code(err, ERROR_FUNCTION_FAILED);
     g_object_unref(insert);
-    g_object_unref(copy);
     return ERROR_SUCCESS;
 }
 
 unsigned int MsiDatabaseApplyTransform(MSIHANDLE database, const char *transform, int errorConditions)
 {
-    GError *err = NULL;
     LibmsiDatabase *db = get_handle(database, LIBMSI_TYPE_DATABASE);
 
     if (!db)
         return ERROR_INVALID_HANDLE;
-    if (errorConditions & MSITRANSFORM_ERROR_VIEWTRANSFORM)
-        return view_transform(db, transform);
-    if (!libmsi_database_apply_transform(db, transform, &err))
-        return error_code(err, ERROR_FUNCTION_FAILED);
-    return ERROR_SUCCESS;
+    /* The programs apply a transform only to read _TransformView. */
+    if (!(errorConditions & MSITRANSFORM_ERROR_VIEWTRANSFORM))
+        return ERROR_INVALID_PARAMETER;
+    return view_transform(db, transform);
 }
 
 unsigned int MsiDatabaseOpenView(MSIHANDLE database, const char *query, MSIHANDLE *view)
