@@ -3,7 +3,6 @@ namespace Talrelor.Deployment
     using System.ComponentModel;
     using System.Windows;
     using System.Windows.Controls;
-    using DMInterfaces;
 
     /// <summary>
     /// Holds preformatted strings for one volume's disk details. Each setter raises PropertyChanged

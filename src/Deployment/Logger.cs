@@ -437,17 +437,16 @@ namespace Talrelor.Deployment
         /// take no lock, so their calls can interleave with this one.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void WriteToLog(string msg, bool format, bool heading)
+        public static void WriteToLog(string msg, bool withTimestamp, bool consoleShow)
         {
             try
             {
-                if (format)
+                if (withTimestamp)
                     msg = FormatMessage(msg);
 
-                // The heading prefix is applied after the timestamp, giving "\t******* DM [...]:
-                // text".
-                if (heading)
-                    msg = string.Format("\t******* {0}", msg);
+                // The console gets the same text as the logs, timestamp included.
+                if (consoleShow)
+                    Console.WriteLine(msg);
 
                 tw.WriteLine(msg);
                 tw.Flush();
@@ -515,7 +514,7 @@ namespace Talrelor.Deployment
         /// Opens, appends to and closes empower.log on every call, so it needs no open/close
         /// pairing. Does nothing unless Utilities.IsEmpower is true.
         /// </summary>
-        public static void WriteToEmpowerLog(string msg, bool format)
+        public static void WriteToEmpowerLog(string msg, bool format = false)
         {
             if (Utilities.IsEmpower == false)
                 return;

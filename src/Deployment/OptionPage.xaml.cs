@@ -1,6 +1,5 @@
 namespace Talrelor.Deployment
 {
-    using DMInterfaces;
     using Microsoft.Win32;
     using System;
     using System.Collections;

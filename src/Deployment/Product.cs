@@ -1,9 +1,9 @@
 using System;
 
-namespace Talrelor.Deployement
+namespace Talrelor.Deployment
 {
 
-    class Product : IDisposable
+    public class Product : IDisposable
     {
         public Product()
         {
@@ -25,6 +25,9 @@ namespace Talrelor.Deployement
         public uint MsiReturnCode { get; set; }
         public int RunAutoLoader { get; set; }
         public string UninstallArgs { get; set; }
+        public string ShortName { get; set; }
+        public string PackageDef { get; set; }
+        public Version MinInfrastuctureVer { get; set; }
 
         #region IDisposable
         public void Dispose()
