@@ -93,12 +93,6 @@ namespace Talrelor.Deployment
             {
                 parameters.Operation = ACTION.Remove;
             }
-            // A silent run with no operation has nothing to do.
-            else if (parameters.Silent && !parameters.DisplayHelp && !parameters.InvalidExit)
-            {
-                parameters.InvalidExit = true;
-                parameters.LastErrorMessage = "Silent mode needs /I, /U or /R.";
-            }
         }
     }
 }

@@ -437,16 +437,17 @@ namespace Talrelor.Deployment
         /// take no lock, so their calls can interleave with this one.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static void WriteToLog(string msg, bool withTimestamp, bool consoleShow)
+        public static void WriteToLog(string msg, bool format, bool heading)
         {
             try
             {
-                if (withTimestamp)
+                if (format)
                     msg = FormatMessage(msg);
 
-                // The console gets the same text as the logs, timestamp included.
-                if (consoleShow)
-                    Console.WriteLine(msg);
+                // The heading prefix is applied after the timestamp, giving "\t******* DM [...]:
+                // text".
+                if (heading)
+                    msg = string.Format("\t******* {0}", msg);
 
                 tw.WriteLine(msg);
                 tw.Flush();

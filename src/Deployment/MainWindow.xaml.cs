@@ -247,7 +247,7 @@ namespace Talrelor.Deployment
 
                     // silent operation, so dump using header to log files.
                     Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent));
-                    Logger.WriteToLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent), withTimestamp: false, consoleShow: false);
+                    Logger.WriteToLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent), format: false, heading: false);
                     string tmp = string.Empty;
                     string silentArgs = string.Empty;
 
@@ -272,7 +272,7 @@ namespace Talrelor.Deployment
                     }
                     });
                     Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogCommandLine, "\t", silentArgs));
-                    Logger.WriteToLog(string.Format(Properties.Resources.LogCommandLine, "\t", silentArgs), withTimestamp: false, consoleShow: false);
+                    Logger.WriteToLog(string.Format(Properties.Resources.LogCommandLine, "\t", silentArgs), format: false, heading: false);
 
                     SilentHandler silentHandler = new SilentHandler();
 

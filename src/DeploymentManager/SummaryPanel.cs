@@ -396,6 +396,7 @@ namespace Talrelor.DeploymentManager
 									MessageBox.Show(String.Format(Talrelor.DeploymentManager.Properties.Resources.ActionStopped, Talrelor.DeploymentManager.Properties.Resources.InstallationUpgrade));
 									return;
 								}
+								error = false;
 							}
 							catch (System.Exception ex)
 							{
@@ -448,6 +449,7 @@ namespace Talrelor.DeploymentManager
 									MessageBox.Show(String.Format(Talrelor.DeploymentManager.Properties.Resources.ActionStopped, Talrelor.DeploymentManager.Properties.Resources.Removal));
 									return;
 								}
+								error = false;
 							}
 							catch (System.Exception ex)
 							{

@@ -45,7 +45,6 @@ namespace Talrelor.Deployment.Tests
         [Theory]
         [InlineData("/X")]
         [InlineData("/LOG-")]
-        [InlineData("/S")]
         public void UnacceptableCommandLine_SetsInvalidExit(string arg)
         {
             var p = Parse(arg, "/L-E");
