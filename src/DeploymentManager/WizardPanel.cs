@@ -119,8 +119,10 @@ namespace Talrelor.DeploymentManager
 
         private void SearchCompleteCallBack()
         {
-            if (this.linkLabelInstall.InvokeRequired)
-                linkLabelInstall.Invoke(searchCompletedCallbackDeletegate);
+            // Asked of the panel: the hidden links may have no window yet, and then they would be
+            // shown from the worker thread.
+            if (this.InvokeRequired)
+                this.Invoke(searchCompletedCallbackDeletegate);
             else
             {
                 this.SearchCompletedCallBackProc();

@@ -46,8 +46,9 @@ static class WizardDriver
             yield break;
         }
         yield return () => Dialog != null && Dialog.Visible && Find("linkLabelInstall").Visible && !Find("progressBarLoad").Visible;
-        Console.WriteLine("welcome install={0} remove={1} buttons={2} flag={3} culture={4}", Find("linkLabelInstall").Enabled,
-            Find("linkLabelRemove").Enabled, string.Join(",", Buttons.Select(b => b.Text)),
+        // ui: the links' windows belong to this thread, so they are drawn and take clicks.
+        Console.WriteLine("welcome install={0} remove={1} ui={2} buttons={3} flag={4} culture={5}", Find("linkLabelInstall").Enabled,
+            Find("linkLabelRemove").Enabled, !Find("linkLabelInstall").InvokeRequired, string.Join(",", Buttons.Select(b => b.Text)),
             File.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "icop.tmp")), Thread.CurrentThread.CurrentUICulture.Name);
         Click(Find(name == "remove" ? "linkLabelRemove" : "linkLabelInstall"));
         yield return () => Dialog.Controls.Find("listViewProducts", true).Any(c => c.Parent is OptionPanel);

@@ -104,7 +104,7 @@ public class WizardTests : IDisposable
 
         string output = Wizard("install", AutoLoaderFolder(), TalrelorService, LccServer);
 
-        Assert.Contains("welcome install=True remove=True buttons=< Back,Next >,Finish,Cancel flag=True", output);
+        Assert.Contains("welcome install=True remove=True ui=True buttons=< Back,Next >,Finish,Cancel flag=True", output);
         Assert.Contains("options Alpha Tool|2.1.0|Not installed;Beta Tool|3.0.0|2.0.0 next=False", output);
         Assert.Contains("ticked next=True", output);
         Assert.Contains("message: The following products will be installed:", output);
@@ -130,6 +130,7 @@ public class WizardTests : IDisposable
 
         Assert.Contains("message: Installing product Alpha Tool, version 2.1.0.Failed Error 2a", output);
         Assert.Contains("summary Alpha Tool=FAILED", output);
+        Assert.Contains("main returned", output);
         Assert.Contains("Installing product Alpha Tool, version 2.1.0.Failed Error 2a", Temp("icop.log"));
     }
 
