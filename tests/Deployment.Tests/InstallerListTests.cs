@@ -15,12 +15,7 @@ namespace Talrelor.Deployment.Tests
 
         static InstallerListTests()
         {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                string path = Path.Combine(Path.GetTempPath(), "dm-registry-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(path);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", path);
-            }
+            TestRegistry.Use();
         }
 
         // Digits only, as Mono lower-cases key names.

@@ -9,16 +9,9 @@ namespace Talrelor.Deployment.Tests
 {
     public class UtilitiesTests
     {
-        // Mono reads MONO_REGISTRY_PATH when the registry is first touched, so HKLM is pointed at a
-        // temp folder before any test here uses it (unless the test command already set it).
         static UtilitiesTests()
         {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                string path = Path.Combine(Path.GetTempPath(), "dm-registry-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(path);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", path);
-            }
+            TestRegistry.Use();
         }
 
         [Fact]
