@@ -113,11 +113,11 @@ namespace Talrelor.DeploymentManager
 					installableList = WizardControllerRef.GetSelectedInstallableProductList();
 
 					listViewGroupInstall = new System.Windows.Forms.ListViewGroup("Install", System.Windows.Forms.HorizontalAlignment.Left);
-					listViewGroupInstall.Header = Talrelor.DeploymentManager.Properties.Resources.GroupInstallHeader;
+					listViewGroupInstall.Header = String.Format(Talrelor.DeploymentManager.Properties.Resources.GroupInstallHeader, WizardControllerRef.GetNumberOfSelectedInstallableProducts());
 					listViewGroupInstall.Name = "InstallGroup";
 
 					listViewGroupUpgrade = new System.Windows.Forms.ListViewGroup("Upgrade", System.Windows.Forms.HorizontalAlignment.Left);
-					listViewGroupUpgrade.Header = Talrelor.DeploymentManager.Properties.Resources.GroupUpgradeHeader;
+					listViewGroupUpgrade.Header = String.Format(Talrelor.DeploymentManager.Properties.Resources.GroupUpgradeHeader, WizardControllerRef.GetNumberOfSelectedUpgradableProducts());
 					listViewGroupUpgrade.Name = "UpgradeGroup";
 
 					

@@ -180,7 +180,9 @@ namespace Talrelor.DeploymentManager
 
 					String message = "";
 					String title = "";
+					String names;
 					if (IsInstallAction()) {
+						names = SelectedNames(GetSelectedInstallableProductList(), GetSelectedUpgradableProductList());
 						int numProducts = GetNumberOfSelectedInstallableProducts() + GetNumberOfSelectedUpgradableProducts();
 						// Zero or one selected product uses the single wording; two or more use
 						// the multiple wording.
@@ -192,6 +194,7 @@ namespace Talrelor.DeploymentManager
 						title = Resources.ConfirmInstallationTitle;
 					}
 					else {
+						names = SelectedNames(GetSelectedRemovableProductList());
 						if (GetNumberOfSelectedRemovableProducts() > 1)
 							message = Resources.ConfirmUninstallationMultiple;
 						else
@@ -199,7 +202,7 @@ namespace Talrelor.DeploymentManager
 						title = Resources.ConfirmRemovalTitle;
 					}
 
-					DialogResult result = MessageBox.Show(message,
+					DialogResult result = MessageBox.Show(String.Format(message, names),
 								title,
 								MessageBoxButtons.YesNo);
 					switch (result)
@@ -591,6 +594,23 @@ namespace Talrelor.DeploymentManager
 					count++;
 			}
 			return count;
+		}
+
+		/// <summary>
+		/// The display names of the selected products, one a line, for the confirmation message.
+		/// </summary>
+		private static String SelectedNames(params ArrayList[] lists)
+		{
+			String names = "";
+			foreach (ArrayList list in lists)
+			{
+				foreach (Product prod in list)
+				{
+					if (prod.Selected)
+						names += (names.Length > 0 ? Environment.NewLine : "") + prod.ProductDisplayName;
+				}
+			}
+			return names;
 		}
 
 		public bool LaunchAutoLoader()

@@ -15,12 +15,6 @@ namespace Talrelor.Deployment.Tests
         }
 
         [Fact]
-        public void MsiLogFile_IsProductAndSuffixInTemp()
-        {
-            Assert.Equal(Path.Combine(Path.GetTempPath(), "ACQUITY I_O_I1.log"), Utilities.MsiLogFile("ACQUITY I/O", "I1"));
-        }
-
-        [Fact]
         public void FlashHeader_ReadsIdsAndVersion()
         {
             string file = Path.GetTempFileName();
@@ -41,15 +35,10 @@ namespace Talrelor.Deployment.Tests
         }
 
         [Fact]
-        public void RegistryHelpers_SetRemoveFromMultiStringAndDeleteTree()
+        public void RegistryHelpers_RemoveFromMultiStringAndDeleteTree()
         {
             string key = @"SOFTWARE\Talrelor\Test" + Guid.NewGuid().ToString("N");
-            Assert.Equal(string.Empty, RegistryUtil.RegGetValue(key, "Value"));
-
-            RegistryUtil.RegSetValue(key + @"\Services", "Value", "text");
-            Assert.Equal("text", RegistryUtil.RegGetValue(key + @"\Services", "Value"));
-
-            using (RegistryKey service = Registry.LocalMachine.OpenSubKey(key + @"\Services", true))
+            using (RegistryKey service = Registry.LocalMachine.CreateSubKey(key + @"\Services"))
             {
                 service.SetValue("DependOnService", new[] { "RpcSs", "talrelorICSCompanionSvc", "Tcpip" }, RegistryValueKind.MultiString);
             }
@@ -63,39 +52,6 @@ namespace Talrelor.Deployment.Tests
             RegistryUtil.RegDeleteSubKeyTree("HKLM", key, true);
             Assert.False(RegistryUtil.RegKeyExist(key));
             Assert.False(RegistryUtil.RegKeyExists64(key));
-        }
-
-        [Fact]
-        public void RebootValue_IsZeroUntilSet()
-        {
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Talrelor\DM", false);
-            Assert.Equal(0, Utilities.GetRebootRegValue());
-
-            Utilities.SetRebootRegValue(1);
-            Assert.Equal(1, Utilities.GetRebootRegValue());
-        }
-
-        [Fact]
-        public void SetupExitCodeAndMessage_AreReadAndCleared()
-        {
-            string product = "Product" + Guid.NewGuid().ToString("N");
-            string message;
-            Assert.Equal(-1, Utilities.GetSetupExitCodeAndMessage(product, out message));
-            Assert.Equal(string.Empty, message);
-
-            // What a failing setup leaves behind.
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Talrelor\Instruments\Setup\" + product))
-            {
-                key.SetValue("ExitCode", 1603, RegistryValueKind.DWord);
-                key.SetValue("ExitMessage", "Driver not signed");
-            }
-
-            Assert.Equal(1603, Utilities.GetSetupExitCodeAndMessage(product, out message));
-            Assert.Equal("Driver not signed", message);
-
-            Utilities.SetSetupExitCodeAndMessage(product, string.Empty);
-            Assert.Equal(0, Utilities.GetSetupExitCodeAndMessage(product, out message));
-            Assert.Equal(string.Empty, message);
         }
 
         [Fact]

@@ -48,7 +48,7 @@ static class WizardDriver
         yield return () => Dialog != null && Dialog.Visible && Find("linkLabelInstall").Visible && !Find("progressBarLoad").Visible;
         // ui: the links' windows belong to this thread, so they are drawn and take clicks.
         Console.WriteLine("welcome install={0} remove={1} ui={2} buttons={3} flag={4} culture={5}", Find("linkLabelInstall").Enabled,
-            Find("linkLabelRemove").Enabled, !Find("linkLabelInstall").InvokeRequired, string.Join(",", Buttons.Select(b => b.Text)),
+            Find("linkLabelRemove").Enabled, !Find("linkLabelInstall").InvokeRequired, VisibleButtons,
             File.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "icop.tmp")), Thread.CurrentThread.CurrentUICulture.Name);
         Click(Find(name == "remove" ? "linkLabelRemove" : "linkLabelInstall"));
         yield return () => Dialog.Controls.Find("listViewProducts", true).Any(c => c.Parent is OptionPanel);
@@ -72,6 +72,12 @@ static class WizardDriver
         Console.WriteLine("ticked next={0}", Button("nextButton").Enabled);
         Click(Button("nextButton"));
         foreach (Func<bool> step in Answer(name == "running" ? "OK" : "Yes")) yield return step;
+        if (name == "stop")
+        {
+            yield return () => Dialog.Controls.Find("listViewProducts", true).OfType<ListView>()
+                .Any(l => l.Items.Count > 0 && l.Items[0].ImageIndex == (int)ProcessingType.PROCESSING);
+            Click(Find("buttonStop"));
+        }
         // The summary page: answer every message until Finish replaces Next.
         while (true)
         {
@@ -81,7 +87,8 @@ static class WizardDriver
             foreach (Func<bool> step in Answer("OK")) yield return step;
         }
         ListView rows = (ListView)Find("listViewProducts");
-        Console.WriteLine("summary {0}", string.Join(";", rows.Items.Cast<ListViewItem>().Select(i => i.Text.Trim() + "=" + (ProcessingType)i.ImageIndex)));
+        Console.WriteLine("groups {0}", string.Join("|", rows.Groups.Cast<ListViewGroup>().Select(g => g.Header)));
+        Console.WriteLine("summary {0} buttons={1}", string.Join(";", rows.Items.Cast<ListViewItem>().Select(i => i.Text.Trim() + "=" + (ProcessingType)i.ImageIndex)), VisibleButtons);
         Console.WriteLine("services {0}", string.Join(",", ServiceController.GetServices().Select(c => c.ServiceName + "=" + c.Status)));
         Click(Button("finishButton"));
     }
@@ -107,9 +114,9 @@ static class WizardDriver
         get { return Application.OpenForms.OfType<WizardDialogWithNavigation>().FirstOrDefault(); }
     }
 
-    static IEnumerable<Button> Buttons
+    static string VisibleButtons
     {
-        get { return new[] { "previousButton", "nextButton", "finishButton", "cancelButton" }.Select(Button); }
+        get { return string.Join(",", new[] { "previousButton", "nextButton", "finishButton", "cancelButton" }.Select(Button).Where(b => b.Visible).Select(b => b.Text)); }
     }
 
     static Control Find(string name)

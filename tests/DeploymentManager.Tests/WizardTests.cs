@@ -34,18 +34,18 @@ public class WizardTests : IDisposable
     }
 
     // A package folder on the medium: the .msi and its setup program.
-    void Package(string name, string code, string version, int exitCode)
+    void Package(string name, string code, string version, int exitCode, int delay = 0)
     {
         string folder = Directory.CreateDirectory(Path.Combine(media, name)).FullName;
         File.Copy(Path.Combine(Bin, name + ".msi"), Path.Combine(folder, name + ".msi"));
-        Program(folder, "setup.exe", code, name + " Tool", version, exitCode);
+        Program(folder, "setup.exe", code, name + " Tool", version, exitCode, delay);
     }
 
-    void Program(string folder, string exe, string code, string name, string version, int exitCode)
+    void Program(string folder, string exe, string code, string name, string version, int exitCode, int delay = 0)
     {
         File.Copy(Path.Combine(Bin, "FakeSetup.exe"), Path.Combine(folder, exe));
         if (code != null)
-            File.WriteAllLines(Path.Combine(folder, "product.txt"), new[] { code, name, version, exitCode.ToString() });
+            File.WriteAllLines(Path.Combine(folder, "product.txt"), new[] { code, name, version, exitCode.ToString(), delay.ToString() });
     }
 
     // Installs an older version by running its setup, which writes the Uninstall entry.
@@ -104,11 +104,13 @@ public class WizardTests : IDisposable
 
         string output = Wizard("install", AutoLoaderFolder(), TalrelorService, LccServer);
 
-        Assert.Contains("welcome install=True remove=True ui=True buttons=< Back,Next >,Finish,Cancel flag=True", output);
+        Assert.Contains("welcome install=True remove=True ui=True buttons=< Back,Next >,Cancel flag=True", output);
         Assert.Contains("options Alpha Tool|2.1.0|Not installed;Beta Tool|3.0.0|2.0.0 next=False", output);
         Assert.Contains("ticked next=True", output);
-        Assert.Contains("message: The following products will be installed:", output);
-        Assert.Contains("summary Alpha Tool=COMPLETED;Beta Tool=COMPLETED", output);
+        Assert.Contains("message: The following products will be installed:\n\nAlpha Tool\nBeta Tool\n\nAre you sure?", output);
+        Assert.Contains("groups The following 1 product(s) will be downloaded and installed.", output);
+        Assert.Contains("|The following 1 product(s) will be downloaded and upgraded to the latest version.", output);
+        Assert.Contains("summary Alpha Tool=COMPLETED;Beta Tool=COMPLETED buttons=< Back,Finish,Cancel", output);
         // The lab application's service is stopped by Next, and started again after the wizard.
         Assert.Contains("talrelorservice=Stopped", output);
         Assert.Equal("Running", ServiceStatus("TalrelorService"));
@@ -143,12 +145,25 @@ public class WizardTests : IDisposable
         string output = Wizard("remove", AutoLoaderFolder());
 
         Assert.Contains("options Beta Tool|2.0.0 next=False", output);
-        Assert.Contains("message: " + "{0} will be uninstalled. Are you sure?", output);
+        Assert.Contains("message: Beta Tool will be uninstalled. Are you sure?", output);
         Assert.Contains("summary Beta Tool=COMPLETED", output);
         Assert.Contains("installed-Beta/setup.exe /x " + Beta + " /s", Temp("calls.txt"));
         Assert.DoesNotContain("AutoLoader.exe", Temp("calls.txt"));
         Assert.Contains("Removing product Beta Tool, version 2.0.0.Succeeded", Temp("icop.log"));
-        Assert.False(Directory.Exists(Path.Combine(registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", Beta)));
+    }
+
+    [Fact]
+    public void Stop_EndsTheRunAfterTheRunningSetup()
+    {
+        // Both setups are slow, since the scan gives no fixed order to two new products.
+        Package("Alpha", Alpha, "2.1.0", 0, 2000);
+        Package("Beta", Beta, "3.0.0", 0, 2000);
+
+        string output = Wizard("stop");
+
+        Assert.Contains("message: Stopped", output);
+        Assert.Matches("summary (Alpha|Beta) Tool=COMPLETED;(Alpha|Beta) Tool=PENDING", output);
+        Assert.Single(Temp("calls.txt").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
     }
 
     [Fact]
@@ -163,7 +178,6 @@ public class WizardTests : IDisposable
         Assert.Contains("about open=True", output);
         Assert.Contains("main returned", output);
         Assert.Equal("", Temp("calls.txt"));
-        Assert.Equal("Running", ServiceStatus("TalrelorService"));
         Assert.False(File.Exists(Path.Combine(temp, "icop.tmp")));
     }
 

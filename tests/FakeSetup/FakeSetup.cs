@@ -1,7 +1,7 @@
 // Test program standing in for a product's setup, its uninstaller and the AutoLoader. Every start
 // is appended to %TEMP%\calls.txt.
-//   setup:     product.txt beside it gives ProductCode, DisplayName, DisplayVersion, exit code;
-//              on exit code 0 the product's Uninstall entry is written.
+//   setup:     product.txt beside it gives ProductCode, DisplayName, DisplayVersion, exit code and
+//              milliseconds to run; on exit code 0 the product's Uninstall entry is written.
 //   /x CODE:   deletes that Uninstall entry.
 using System;
 using System.IO;
@@ -27,6 +27,7 @@ static class FakeSetup
             return 0;
         string[] p = File.ReadAllLines(product);
         int exitCode = int.Parse(p[3]);
+        System.Threading.Thread.Sleep(int.Parse(p[4]));
         if (exitCode == 0)
         {
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Uninstall + p[0]))
