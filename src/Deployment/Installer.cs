@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -7,7 +8,8 @@ namespace Talrelor.Deployment
 {
     /// <summary>
     /// Wraps an open package handle. Calling Dispose before OpenPackage throws, because m_handle is
-    /// still null.
+    /// still null. OpenPackage throws a Win32Exception with the installer's status when the package
+    /// cannot be opened.
     /// </summary>
     public class Installer : IDisposable
     {
@@ -23,7 +25,12 @@ namespace Talrelor.Deployment
             // installer calls.
             int buttons = 2;
             SetInternalUI(buttons, IntPtr.Zero);
-            MsiOpenPackage(package, out hDb);
+            UInt32 result = MsiOpenPackage(package, out hDb);
+            if (result != ERROR_SUCCESS)
+                throw new Win32Exception((int)result);
+            // A package opened before by this instance is closed.
+            if (m_handle != null)
+                m_handle.Dispose();
             m_handle = new MsiHandle(hDb);
         }
 
@@ -34,7 +41,9 @@ namespace Talrelor.Deployment
         {
             int buttons = 2;
             SetInternalUI(buttons, IntPtr.Zero);
-            MsiOpenPackage(package, out handle);
+            UInt32 result = MsiOpenPackage(package, out handle);
+            if (result != ERROR_SUCCESS)
+                throw new Win32Exception((int)result);
         }
 
 
@@ -44,14 +53,20 @@ namespace Talrelor.Deployment
         }
 
         /// <summary>
-        /// The buffer and length are 1024 characters, so a longer property value does not fit.
+        /// The buffer and length start at 1024 characters; a longer property value is read again
+        /// into a buffer of the length returned. A failed read gives null.
         /// </summary>
         public String GetProperty(string propertyName)
         {
             StringBuilder value = new StringBuilder(MaxPathLength);
             int length = MaxPathLength;
-            MsiGetProperty(m_handle.Handle, propertyName, value, ref length);
-            return value.ToString();
+            int result = MsiGetProperty(m_handle.Handle, propertyName, value, ref length);
+            if (result == ERROR_MORE_DATA)
+            {
+                value = new StringBuilder(++length);
+                result = MsiGetProperty(m_handle.Handle, propertyName, value, ref length);
+            }
+            return result == ERROR_SUCCESS ? value.ToString() : null;
         }
 
         public void SetProperty(string propertyName, string propertyValue)
@@ -61,6 +76,8 @@ namespace Talrelor.Deployment
 
         /// <summary>
         /// Opens the package without UI, reads one property and closes the handle before returning.
+        /// A value longer than the buffer is read again into one of the length returned; a failed
+        /// read gives null, and a package that cannot be opened throws, as OpenPackage does.
         /// </summary>
         public static string GetProductProperty(string package, string property)
         {
@@ -71,11 +88,16 @@ namespace Talrelor.Deployment
             int propValueLength = MaxPathLength;
             StringBuilder propertyValue = new StringBuilder(propValueLength);
 
-            MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+            UInt32 result = MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+            if (result == ERROR_MORE_DATA)
+            {
+                propertyValue = new StringBuilder(++propValueLength);
+                result = MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+            }
 
             m_handle.Dispose();
 
-            return propertyValue.ToString() ;
+            return result == ERROR_SUCCESS ? propertyValue.ToString() : null;
         }
 
         /// <summary>
@@ -135,6 +157,8 @@ namespace Talrelor.Deployment
 
         public const string MSI_DLL = "msi.dll";
         public const int MaxPathLength = 1024;
+        private const int ERROR_SUCCESS = 0;
+        private const int ERROR_MORE_DATA = 234;
 
         #endregion
 

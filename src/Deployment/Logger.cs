@@ -397,14 +397,18 @@ namespace Talrelor.Deployment
 
         /// <summary>
         /// tw is written before tw2 inside one try, so an exception from the TEMP log also skips
-        /// the WinDir log. Every exception is discarded.
+        /// the WinDir log; a TEMP log that did not open is passed over. Every exception is
+        /// discarded.
         /// </summary>
         public static void WriteToLog(string msg)
         {
             try
             {
-                tw.WriteLine(msg);
-                tw.Flush();
+                if (tw != null)
+                {
+                    tw.WriteLine(msg);
+                    tw.Flush();
+                }
 
                 tw2.WriteLine(msg);
                 tw2.Flush();
@@ -421,8 +425,11 @@ namespace Talrelor.Deployment
                 if (format)
                     msg = FormatMessage(msg);
 
-                tw.WriteLine(msg);
-                tw.Flush();
+                if (tw != null)
+                {
+                    tw.WriteLine(msg);
+                    tw.Flush();
+                }
 
                 tw2.WriteLine(msg);
                 tw2.Flush();
@@ -449,8 +456,11 @@ namespace Talrelor.Deployment
                 if (heading)
                     msg = string.Format("\t******* {0}", msg);
 
-                tw.WriteLine(msg);
-                tw.Flush();
+                if (tw != null)
+                {
+                    tw.WriteLine(msg);
+                    tw.Flush();
+                }
 
                 tw2.WriteLine(msg);
                 tw2.Flush();
@@ -462,17 +472,23 @@ namespace Talrelor.Deployment
 
         /// <summary>
         /// Call after the last write; later writes throw and are dropped. Each writer is closed
-        /// before its stream.
+        /// before its stream; a log that did not open is passed over.
         /// </summary>
         public static void CloseLogFile()
         {
             try
             {
-                tw.Close();
-                log.Close();
+                if (tw != null)
+                {
+                    tw.Close();
+                    log.Close();
+                }
 
-                tw2.Close();
-                log2.Close();
+                if (tw2 != null)
+                {
+                    tw2.Close();
+                    log2.Close();
+                }
 
                 errorTw.Close();
                 errorLog.Close();
@@ -489,8 +505,11 @@ namespace Talrelor.Deployment
         {
             try
             {
-                tw.Close();
-                log.Close();
+                if (tw != null)
+                {
+                    tw.Close();
+                    log.Close();
+                }
 
                 tw2.Close();
                 log2.Close();

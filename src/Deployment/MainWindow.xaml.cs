@@ -42,6 +42,8 @@ namespace Talrelor.Deployment
                 // carries on.
                 if ((App_exe_filename != "DM.exe") && (!App.dmParams.ScanOnly))
                 {
+                    Logger.DeleteFlagFile();
+                    Logger.CloseLogFile();
                     Application.Current.Shutdown();
                     return;
                 }
@@ -89,6 +91,8 @@ namespace Talrelor.Deployment
                     Utilities.WaitForRepair();
                 }
 
+                Logger.DeleteFlagFile();
+                Logger.CloseLogFile();
                 Application.Current.Shutdown();
                 return;
             }
@@ -217,6 +221,9 @@ namespace Talrelor.Deployment
                     }
                 }
 
+                Logger.WriteFooter(isEmpower);
+                Logger.DeleteFlagFile();
+                Logger.CloseLogFile();
                 Application.Current.Shutdown();
                 return;
             }
@@ -341,8 +348,8 @@ namespace Talrelor.Deployment
                 Logger.WriteToLog(msg, true);
             }
 
-            // The flag file is removed on every path that gets this far. The admin-denied and
-            // ScanOnly exits above return before reaching here.
+            // The flag file is removed on every path that gets this far. The early exits above
+            // remove it and close the log themselves.
             Logger.DeleteFlagFile();
 
             if (App.dmParams.Silent)

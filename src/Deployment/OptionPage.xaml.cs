@@ -74,6 +74,13 @@ namespace Talrelor.Deployment
 
         void OptionPage_Loaded(object sender, RoutedEventArgs e)
         {
+            // Back has brought this page in again: the handler added when leaving forward has
+            // played its animation, and the next choice adds it anew.
+            if (this.NavigationService != null)
+            {
+                this.NavigationService.Navigating -= new NavigatingCancelEventHandler(NavigationService_Navigating);
+            }
+
             // Each choice is disabled when its data is empty: nothing removable, no companion
             // setup path, or no products to install.
             if (((WizardData)this.DataContext).ICSRemovableList.Count < 1)

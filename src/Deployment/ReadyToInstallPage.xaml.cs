@@ -170,6 +170,12 @@ namespace Talrelor.Deployment
         /// </summary>
         private void NavigationService_Navigating(object sender, NavigatingCancelEventArgs e)
         {
+            // Fires once, as this page is left; Loaded adds it again if the page is shown again.
+            if (this.NavigationService != null)
+            {
+                this.NavigationService.Navigating -= new NavigatingCancelEventHandler(this.NavigationService_Navigating);
+            }
+
             try
             {
                 if (e.NavigationMode == NavigationMode.Back)
@@ -705,7 +711,7 @@ namespace Talrelor.Deployment
                                 // replaced by the log path. Otherwise the template is formatted
                                 // with {0} = product code and {1} = log path.
                                 string arguments = (product.Args.ToLower().Contains("wlog_file"))
-                                                       ? product.Args.Replace("WLOG_FILE", rLog)
+                                                       ? Regex.Replace(product.Args, "WLOG_FILE", m => rLog, RegexOptions.IgnoreCase)
                                                        : string.Format(product.Args, product.ProductCode, rLog);
 
                                 exitCode = ProcessUtil.CreateProcess(product.UninstallCommand, arguments);
@@ -906,8 +912,14 @@ namespace Talrelor.Deployment
                 }
                 
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                // Counted as a failure; the registry key copy is put back and the cleanup runs,
+                // as after a failed product.
+                Logger.WriteToErrorLog(exp.Message);
+                NumberOfFailures = NumberOfFailures + 1;
+                CopyMasslyncRegKey(true);
+                Cleanup(InstallerList.GetInstalledProducts().Values.Count);
             }
 
             if (NumberOfFailures > 0)
@@ -1516,7 +1528,8 @@ namespace Talrelor.Deployment
                     // When neither Empower nor MassLynx is present, ProgramFilesDir is pointed at
                     // the chosen application drive for the duration of the installs. For example,
                     // "D:\" combined with "Program Files" gives "D:\Program Files". The old value
-                    // is saved here and written back after the product loops.
+                    // is saved here and written back after the product loops, or before an early
+                    // return or on an exception.
                     if (notInstalled)
                     {
                         //On the System Drive e.g. \Program Files
@@ -1601,6 +1614,11 @@ namespace Talrelor.Deployment
 
                     if (SilentLogExit(installInfo, appCount))
                     {
+                        if (notInstalled)
+                        {
+                            RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+                        }
+
                         return;
                     }
 
@@ -1750,8 +1768,14 @@ namespace Talrelor.Deployment
                                             NumberOfFailures = NumberOfFailures + 1;
                                             // A failed infrastructure step aborts the whole
                                             // install workflow; the product loops never run. The
+                                            // saved ProgramFilesDir is written back, and the
                                             // completion handler still runs and reports the
                                             // failure count.
+                                            if (notInstalled)
+                                            {
+                                                RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+                                            }
+
                                             return;
                                         }
                                     }
@@ -1760,8 +1784,18 @@ namespace Talrelor.Deployment
                         }
                         catch (Exception exp)
                         {
+                            // A bad infrastructure version string fails the step like a failed
+                            // setup does.
                             bError = true;
                             Console.WriteLine(exp);
+                            NumberOfFailures = NumberOfFailures + 1;
+
+                            if (notInstalled)
+                            {
+                                RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+                            }
+
+                            return;
                         }
                     }
                     //End install infrastructure
@@ -2125,7 +2159,10 @@ namespace Talrelor.Deployment
 
                                 // An upgrade first runs the uninstall of the installed product
                                 // with the same ProductCode, using an ordinal compare. The install
-                                // only proceeds when that uninstall returns 0 or 3010.
+                                // only proceeds when that uninstall returns 0 or 3010, or when no
+                                // such product is found.
+                                exitCode = 0;
+
                                 if (installInfo.ICSRemovableList != null)
                                 {
                                     foreach (Product removable in installInfo.ICSRemovableList.Values)
@@ -2146,7 +2183,7 @@ namespace Talrelor.Deployment
                                             // WLOG_FILE token if present, otherwise format {0} =
                                             // product code and {1} = log path.
                                             string arguments = (removable.Args.ToLower().Contains("wlog_file"))
-                                                                  ? removable.Args.Replace("WLOG_FILE", rLog)
+                                                                  ? Regex.Replace(removable.Args, "WLOG_FILE", m => rLog, RegexOptions.IgnoreCase)
                                                                   : string.Format(removable.Args, removable.ProductCode, rLog);
 
                                             exitCode = ProcessUtil.CreateProcess(removable.UninstallCommand, arguments);
@@ -2566,15 +2603,12 @@ namespace Talrelor.Deployment
                                                                               source.ProductCode ==
                                                                               firmware.ProductCode).FirstOrDefault().Version
                                                         = firmware.ProductVersion;
-                                                var q = from CollectionViewGroup cvg in listViewICSStatus.Items.Groups
+                                                var q = this.Dispatcher.Invoke(() => (from CollectionViewGroup cvg in listViewICSStatus.Items.Groups
                                                         from ProductInfo info in cvg.Items
-                                                        select new { cvg, info };
+                                                        select new { cvg, info }).ToList());
 
                                                 foreach (var item in q.Where(fv => fv.info.ProductCode == firmware.ProductCode).Select(ge => ge.info))
                                                 {
-                                                    UIElement uie =
-                                                        listViewICSStatus.ItemContainerGenerator.ContainerFromItem(item) as UIElement;
-
                                                     if (!bError)
                                                     {
                                                         item.Progress = (int)Progress.Current;
@@ -2588,13 +2622,17 @@ namespace Talrelor.Deployment
 
                                                     Action action = () =>
                                                     {
+                                                        UIElement uie =
+                                                            listViewICSStatus.ItemContainerGenerator.ContainerFromItem(item) as UIElement;
+
                                                         uie.IsEnabled = false;
 
                                                         ((ListViewItem)uie).FontWeight = FontWeights.Normal;
                                                     };
 
-                                                    // This runs on the worker thread, so the row
-                                                    // container is changed through a synchronous
+                                                    // This runs on the worker thread, so the list's
+                                                    // groups and the row container are read and
+                                                    // changed through a synchronous
                                                     // Dispatcher.Invoke. The worker waits until the row
                                                     // is greyed before moving to the next firmware file.
                                                     this.Dispatcher.Invoke(DispatcherPriority.Normal, action);
@@ -2690,8 +2728,26 @@ namespace Talrelor.Deployment
 
                 Logger.OpenLogFile();
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                // Counted as a failure; ProgramFilesDir is written back and the validation runs,
+                // as after a failed product.
+                Logger.WriteToErrorLog(exp.Message);
+                NumberOfFailures = NumberOfFailures + 1;
+
+                if (notInstalled && !string.IsNullOrEmpty(programFilesDir))
+                {
+                    RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+                }
+
+                Logger.CloseLogFile();
+
+                if (validationMismatch)
+                {
+                    RunValidation();
+                }
+
+                Logger.OpenLogFile();
             }
 
             this.RunAutoLoader = installInfo.RunAutoLoader;
@@ -2970,10 +3026,11 @@ namespace Talrelor.Deployment
             {
                 Console.WriteLine(exp);
                 Logger.WriteToAllLogs(string.Format(Talrelor.Deployment.Properties.Resources.UnknownError, Talrelor.Deployment.Properties.Resources.ICSInfrastructure));
+                return false;
             }
             {
-                // Reached after the try block and also after a logged exception. Only the explicit
-                // failure branches above return false.
+                // Reached only after the try block completes. The failure branches above and a
+                // logged exception return false.
                 return true;
             }
         }
@@ -3155,7 +3212,7 @@ namespace Talrelor.Deployment
 
                 string installFolder = Path.Combine(Utilities.GetICSInstallDir(), "AgilentLC");
                 string command = "MSIEXEC";
-                string args = string.Format("/i \"{0}\" INSTALLDIR=\"{1}\" /L*v+ \"{2}\" /qn\"",
+                string args = string.Format("/i \"{0}\" INSTALLDIR=\"{1}\" /L*v+ \"{2}\" /qn",
                     installInfo.AgilentICFInstallPackage.Args, installFolder, ilog);
 
                 exitCode = ProcessUtil.CreateProcess(command, args);
@@ -3198,7 +3255,7 @@ namespace Talrelor.Deployment
 
                 string installFolder = Path.Combine(Utilities.GetICSInstallDir(), "AgilentLC");
                 string command = @"MSIEXEC";
-                string args = string.Format("/i \"{0}\" INSTALLDIR=\"{1}\" /L*v+ \"{2}\" /qn\"",
+                string args = string.Format("/i \"{0}\" INSTALLDIR=\"{1}\" /L*v+ \"{2}\" /qn",
                     installInfo.AgilentLCDriverInstallPackage.Args, installFolder, ilog);
 
                 exitCode = ProcessUtil.CreateProcess(command, args);
@@ -3217,7 +3274,7 @@ namespace Talrelor.Deployment
                 }
                 else
                 {
-                    output = string.Format(Talrelor.Deployment.Properties.Resources.ErrorInInstalling, Talrelor.Deployment.Properties.Resources.AgilentICF, exitCode);
+                    output = string.Format(Talrelor.Deployment.Properties.Resources.ErrorInInstalling, Talrelor.Deployment.Properties.Resources.AgilentICFDriverPackage, exitCode);
 
                     Logger.WriteToLog(output, true, false);
                     Logger.WriteToEmpowerLog(output, true);
@@ -3271,12 +3328,12 @@ namespace Talrelor.Deployment
 
             if (string.IsNullOrEmpty(jreversion))
             {
-                jreversion = "0";
+                jreversion = "0.0";
             }
 
-            // The JRE version is read as a number in the current culture. A missing value counts
-            // as 0, so Java is installed when a product asked for it and the version is below 1.6.
-            if (this.InstallJava && Convert.ToDouble(jreversion) < 1.6)
+            // The JRE version is compared as a Version. A missing value counts as 0.0, so Java is
+            // installed when a product asked for it and the version is below 1.6.
+            if (this.InstallJava && new Version(jreversion).CompareTo(new Version(1, 6)) < 0)
             {
                 string filePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -3371,12 +3428,19 @@ namespace Talrelor.Deployment
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.updateProgressMsgDelegate, output);
                     }
 
-                    // The repair runs the companion setup quietly with fixed arguments. A missing
-                    // companion counts as one failure and logs a repair status of 100.
+                    // The repair runs the companion setup quietly with fixed arguments. A failing exit
+                    // code counts as one failure; a missing companion also does and logs a repair
+                    // status of 100.
                     arguments = "/s /v\"CHECKSUM=1 WAT_INSTALL_SVC=0 /qn\"";
 
                     // Run Companion Quietly
-                    ProcessUtil.CreateProcess(installInfo.Companion.SetupPath, arguments);
+                    int exitCode = ProcessUtil.CreateProcess(installInfo.Companion.SetupPath, arguments);
+
+                    // Return code of 3010 is HTTS spec in case Windows reboot after installation as successful install
+                    if (exitCode != 0 && exitCode != 3010)
+                    {
+                        NumberOfFailures = 1;
+                    }
                 }
                 else
                 {

@@ -22,11 +22,19 @@ namespace Talrelor.Deployment
         public String GetString(int field)
         {
             // The buffer is sized as the data length plus one for the terminator. A 5-character
-            // field gives capacity 6, and that value is passed as the count.
+            // field gives capacity 6, and that value is passed as the count. An integer field's
+            // data size is that of an int, not of its digits, so a text that does not fit is read
+            // again into a buffer of the length returned. A failed read gives null.
             StringBuilder record = new StringBuilder(DataSize(field) + 1);
             uint length = (uint)record.Capacity;
-            MsiRecordGetString(m_handle.Handle, (uint)field, record, ref length);
-            return record.ToString();
+            uint result = MsiRecordGetString(m_handle.Handle, (uint)field, record, ref length);
+            if (result == ERROR_MORE_DATA)
+            {
+                record = new StringBuilder((int)length + 1);
+                length = (uint)record.Capacity;
+                result = MsiRecordGetString(m_handle.Handle, (uint)field, record, ref length);
+            }
+            return result == ERROR_SUCCESS ? record.ToString() : null;
         }
 
         public IntPtr Handle
@@ -52,6 +60,9 @@ namespace Talrelor.Deployment
         {
             Dispose(false);
         }
+
+        private const UInt32 ERROR_SUCCESS = 0;
+        private const UInt32 ERROR_MORE_DATA = 234;
 
         [DllImport("msi.dll", CharSet = CharSet.Auto)]
         static extern UInt32 MsiRecordDataSize(IntPtr record, uint field);

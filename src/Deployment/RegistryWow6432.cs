@@ -138,8 +138,8 @@ namespace Talrelor.Deployment {
         }
         
         /// <summary>
-        /// Opens with Execute and no WOW64 bit, so the process's default view applies. The query
-        /// status is not checked.
+        /// Opens with Execute and no WOW64 bit, so the process's default view applies. A value that
+        /// is missing or does not fit the buffer gives null.
         /// </summary>
         public static string GetRegValue64(UIntPtr inHive, string inKeyName, string inPropertyName) {
             IntPtr ikey          = IntPtr.Zero;
@@ -155,7 +155,7 @@ namespace Talrelor.Deployment {
                 uint size = 0;
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
-                RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length);
+                if (RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length) != 0) return null;
                 string returnVal = dataAsUni.ToString();
                 return returnVal;
             }
@@ -182,7 +182,7 @@ namespace Talrelor.Deployment {
                 uint size = 0;
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
-                RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length);
+                if (RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length) != 0) return null;
                 string returnVal = dataAsUni.ToString();
                 return returnVal;
             }
@@ -239,7 +239,7 @@ namespace Talrelor.Deployment {
                 uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int) in32or64key, out ikey);
 
                 if (lResult != 0) return -1;
-                uint cbLen = ((uint) dwType) + ((uint)1);
+                uint cbLen = ((uint) dwType);
 
                 StringBuilder sb = new StringBuilder(1024);
                 sb.Append(cbData);
@@ -548,8 +548,8 @@ namespace Talrelor.Deployment {
         /// <summary>
         /// value's runtime type must match valueKind: int for DWord, byte[] for Binary, string[]
         /// for MultiString, and string for String or ExpandString. A mismatch throws inside the try
-        /// and is caught there, so the method still returns 0. A null value throws at GetType,
-        /// before the try.
+        /// and is caught there, so the method returns -1. A null value throws at GetType, before
+        /// the try.
         /// </summary>
         public static int SetRegKeyValue64(UIntPtr inHive, string inKey, string lpValueName, Object value, RegistryValueKind valueKind)
         {
@@ -610,6 +610,7 @@ namespace Talrelor.Deployment {
                 }
             }
             catch (Exception) {
+                return -1;
             }
             finally
             {

@@ -29,6 +29,17 @@ namespace Talrelor.Deployment
             // Read-only so the notes cannot be edited; the checkbox, not the text box, gates Next.
             this.richTextBoxReleaseNotes.IsReadOnly = true;
             this.DataContext = wizardData;
+            this.Loaded += new RoutedEventHandler(ReleaseNotesPage_Loaded);
+        }
+
+        private void ReleaseNotesPage_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Back has brought this page in again: the handler added on Next has played its
+            // animation, and Next adds it anew.
+            if (this.NavigationService != null)
+            {
+                this.NavigationService.Navigating -= new NavigatingCancelEventHandler(NavigationService_Navigating);
+            }
         }
 
         private void NavigationService_Navigating(object sender, NavigatingCancelEventArgs e)
@@ -62,8 +73,8 @@ namespace Talrelor.Deployment
                 this.bordervisual.Child = null;
                 ((WizardData)this.DataContext).LastSource = this.LayoutRoot2;
                 // The Navigating handler is attached to the shared NavigationService just before
-                // leaving, so this page animates its own exit or its return via Back; each Next
-                // click adds another subscription.
+                // leaving, so this page animates its own exit or its return via Back; Loaded
+                // removes it once the page is back.
                 if (((WizardData)this.DataContext).Operation == ACTION.Repair)
                 {
                     ReadyToInstallPage readyToInstall = new ReadyToInstallPage((WizardData)this.DataContext);

@@ -74,6 +74,13 @@ namespace Talrelor.Deployment
         /// </param>
         private void SelectionPage_Loaded(object sender, RoutedEventArgs e)
         {
+            // Back has brought this page in again: the handler added on Next has played its
+            // animation, and Next adds it anew.
+            if (this.NavigationService != null)
+            {
+                this.NavigationService.Navigating -= new NavigatingCancelEventHandler(NavigationService_Navigating);
+            }
+
             this.groupBoxDescription.Visibility = Visibility.Collapsed;
             if ((this.DataContext as WizardData).Operation == ACTION.Remove)
             {
@@ -447,7 +454,11 @@ namespace Talrelor.Deployment
                     }
                     if (info1.Action.ToUpper().Contains("REMOVE"))
                     {
-                        ((this.DataContext as WizardData).ICSRemovableList[info1.ProductCode] as Product).Selected = true;
+                        info2 = ((this.DataContext as WizardData).ICSRemovableList[info1.ProductCode] as Product).ProductName;
+                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(info2))
+                        {
+                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[info2];
+                        }
                     }
                 }
                 catch (Exception)

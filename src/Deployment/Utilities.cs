@@ -48,6 +48,10 @@ namespace Talrelor.Deployment
                 // Redirection requires UseShellExecute to be false.
                 processCustomAction.StartInfo.RedirectStandardError = true;
                 processCustomAction.Start();
+                // The redirected output is read away, so a child that writes more than a pipe
+                // holds does not block.
+                processCustomAction.BeginOutputReadLine();
+                processCustomAction.BeginErrorReadLine();
 
                 processCustomAction.WaitForExit();
 
@@ -100,8 +104,7 @@ namespace Talrelor.Deployment
         }
 
         /// <summary>
-        /// With wait false, reading ExitCode throws while the child is still running, so the result
-        /// is -1 unless the child has already exited.
+        /// With wait false, the result is -1 unless the child has already exited.
         /// </summary>
         public static int CreateProcess(string fileName, string arguments, bool wait)
         {
@@ -119,10 +122,12 @@ namespace Talrelor.Deployment
                 process.StartInfo.RedirectStandardError = true;
 
                 process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 if (wait == true)
                     process.WaitForExit();
 
-                exitCode = process.ExitCode;
+                exitCode = process.HasExited ? process.ExitCode : -1;
                 process.Close();
             }
             catch (Exception)

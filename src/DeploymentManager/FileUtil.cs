@@ -97,7 +97,8 @@ namespace Talrelor.DeploymentManager
                 tw.Close();
                 log.Close();
             }
-            catch (IOException)
+            // Exception, as in WriteToLog: tw is null when the log never opened.
+            catch (Exception)
             {
             }
         }

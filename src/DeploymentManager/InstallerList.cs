@@ -122,9 +122,8 @@ namespace Talrelor.DeploymentManager {
         private void InitializeProductList(string directoryPath) {
 
             try {
-                // Any exception below, including one from reading a package, ends the scan of this
-                // folder and of all its subfolders without a message, because the catch also wraps
-                // the recursion.
+                // An exception in listing this folder ends the scan of it and of its subfolders
+                // without a message; one from reading a package skips only that package.
                 DirectoryInfo currentDirectoryInfo = new DirectoryInfo(directoryPath);
                 //If folder is DotNetFX then do not recurse into folder.
                 if (String.Compare(currentDirectoryInfo.Name, "DotNetFX", true) != 0) {
@@ -144,155 +143,159 @@ namespace Talrelor.DeploymentManager {
                             //Create a handler object for MSI to read MSI Product Property
                             Database dbHandler = new Database(f, Database.OpenMode.ReadOnly);
 
-                            //Read filters for OS and MS Product to check if this product needs to be displayed on current OS.
-                            string filter = string.Empty;
+                            try {
+                                //Read filters for OS and MS Product to check if this product needs to be displayed on current OS.
+                                string filter = string.Empty;
 
-                            //Get Current Language Setting.
-                            string mstFile = "1033.mst";
-                            // In the Empower case only Japanese, Korean and Simplified Chinese get
-                            // their own transform; every other neutral culture uses 1033.mst.
-                            if (Utilities.IsEmpower(ref filter)) {
-                                string lang = InitializeResources.NeutralCulture;
+                                //Get Current Language Setting.
+                                string mstFile = "1033.mst";
+                                // In the Empower case only Japanese, Korean and Simplified Chinese get
+                                // their own transform; every other neutral culture uses 1033.mst.
+                                if (Utilities.IsEmpower(ref filter)) {
+                                    string lang = InitializeResources.NeutralCulture;
 
-                                switch (lang.ToUpper()) {
-                                    case "JA":
-                                        mstFile = "1041.mst";
-                                        break;
-                                    case "KO":
-                                        mstFile = "1042.mst";
-                                        break;
-                                    case "ZH-CHS":
-                                        mstFile = "2052.mst";
-                                        break;
-                                    default:
-                                        mstFile = "1033.mst";
-                                        break;
-                                    //CASE: Other languages fall back to English.
+                                    switch (lang.ToUpper()) {
+                                        case "JA":
+                                            mstFile = "1041.mst";
+                                            break;
+                                        case "KO":
+                                            mstFile = "1042.mst";
+                                            break;
+                                        case "ZH-CHS":
+                                            mstFile = "2052.mst";
+                                            break;
+                                        default:
+                                            mstFile = "1033.mst";
+                                            break;
+                                        //CASE: Other languages fall back to English.
+                                    }
                                 }
-                            }
-                            else {
-                                // Otherwise the transform is named after the installed UI
-                                // culture's LCID, for example 1031 gives "1031.mst". The current
-                                // thread's UI culture is also switched to that culture.
-                                Int32 lcid = System.Globalization.CultureInfo.InstalledUICulture.LCID;
-                                string name = System.Globalization.CultureInfo.InstalledUICulture.Name;
-                                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(name, true);
-                                mstFile = lcid.ToString() + ".mst";
-                            }
+                                else {
+                                    // Otherwise the transform is named after the installed UI
+                                    // culture's LCID, for example 1031 gives "1031.mst". The current
+                                    // thread's UI culture is also switched to that culture.
+                                    Int32 lcid = System.Globalization.CultureInfo.InstalledUICulture.LCID;
+                                    string name = System.Globalization.CultureInfo.InstalledUICulture.Name;
+                                    System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(name, true);
+                                    mstFile = lcid.ToString() + ".mst";
+                                }
 
-                            //Create Mst file path from Current Language ID Setting
-                            string mstPath = System.IO.Path.Combine(currentDirectoryInfo.Name, mstFile);
+                                //Create Mst file path from Current Language ID Setting
+                                string mstPath = System.IO.Path.Combine(currentDirectoryInfo.FullName, mstFile);
 
-                            //Get EMS mode (EMS, MAC,MS).
-                            string temp = dbHandler.GetProperty("WAT_EMS");
-                            // userMode is only filled by the Utilities checks below; its starting
-                            // value is empty.
-                            string userMode = string.Empty;
-                            bool installable = false;
+                                //Get EMS mode (EMS, MAC,MS).
+                                string temp = dbHandler.GetProperty("WAT_EMS");
+                                // userMode is only filled by the Utilities checks below; its starting
+                                // value is empty.
+                                string userMode = string.Empty;
+                                bool installable = false;
 
-                            //If not EMS or is EMS 
-                            if (temp == null || temp == string.Empty) {
-                                // A package without WAT_EMS is offered in every mode.
-                                installable = true;
-                            }
-                            else {
-                                // Otherwise each character is a per-mode flag: index 0 for
-                                // Empower, 1 for MassLynx, 2 for neither. For example, "011"
-                                // offers the package only to MassLynx and to plain systems. A
-                                // value shorter than the index that gets read throws, and that
-                                // ends this folder's scan.
-                                if (Utilities.IsEmpower(ref userMode) && temp[0] == '1') {
+                                //If not EMS or is EMS 
+                                if (temp == null || temp == string.Empty) {
+                                    // A package without WAT_EMS is offered in every mode.
                                     installable = true;
                                 }
-                                if (Utilities.IsMassLynx(ref userMode) && temp[1] == '1') {
-                                    installable = true;
-                                }
-                                if (!Utilities.IsEmpower(ref userMode) && !Utilities.IsMassLynx(ref userMode) && temp[2] == '1') {
-                                    installable = true;
-                                }
-                            }
-
-                            if (installable) {
-                                //BugFix: The purpose of the default locale mst is to ensure a uniform ProductName value in ARP.  This represents 
-                                //the fallback language name.  Set the ProductDisplayName property and assume that some 
-                                //installer(s) will always be English (yet may not have English alterations defined).  
-                                product.ProductDisplayName = string.Empty;
-                                // mstPath holds only the folder name plus the file name, so
-                                // File.Exists resolves it against the process's current directory.
-                                if (File.Exists(mstPath)) {
-                                    product.ProductDisplayName = dbHandler.GetLocalizedProductName(mstPath);
-                                }
-
-                                //Fallback is the english name.
-                                if (product.ProductDisplayName == string.Empty) {
-                                    // An empty localized name, or no transform, falls back to the
-                                    // package's own ProductName.
-                                    product.ProductDisplayName = dbHandler.GetProperty("ProductName");
-                                }
-
-                                product.ProductName = dbHandler.GetProperty("ProductName");
-                                product.ProductVersion = dbHandler.GetProperty("ProductVersion");
-                                product.ProductCode = dbHandler.GetProperty("ProductCode");
-
-                                // RunAutoLoader: "0" prohibits, "1" runs, "2" does not run; any
-                                // other value sets no flag.
-                                string launch = dbHandler.GetProperty("RunAutoLoader");
-                                if (launch == "0") {
-                                    PROHIBIT = true;
-                                }
-                                if (launch == "1") {
-                                    RUN = true;
-                                }
-                                if (launch == "2") {
-                                    DONT_RUN = true;
-                                }
-
-                                // The last .exe that Directory.GetFiles returns for this folder
-                                // becomes the setup program. "Setup.exe" is used only when the
-                                // folder has no .exe at all.
-                                string setupExe = "Setup.exe";
-                                string[] aFile = Directory.GetFiles(fi.DirectoryName);
-                                foreach (string cFile in aFile) {
-                                    FileInfo fiCheckExe = new FileInfo(cFile);
-                                    if (String.Compare(fiCheckExe.Extension, ".exe", true) == 0) {
-                                        setupExe = fiCheckExe.Name;
+                                else {
+                                    // Otherwise each character is a per-mode flag: index 0 for
+                                    // Empower, 1 for MassLynx, 2 for neither. For example, "011"
+                                    // offers the package only to MassLynx and to plain systems. A
+                                    // value shorter than the index that gets read throws, and that
+                                    // leaves this package out.
+                                    if (Utilities.IsEmpower(ref userMode) && temp[0] == '1') {
+                                        installable = true;
+                                    }
+                                    if (Utilities.IsMassLynx(ref userMode) && temp[1] == '1') {
+                                        installable = true;
+                                    }
+                                    if (!Utilities.IsEmpower(ref userMode) && !Utilities.IsMassLynx(ref userMode) && temp[2] == '1') {
+                                        installable = true;
                                     }
                                 }
 
-                                // /s silences the setup program; the quoted /qn after /v is the
-                                // Windows Installer switch for no UI.
-                                string silentInstallArgs = "/s /v\"/qn\"";
-                                // directoryPath is the folder the .msi came from, so the setup
-                                // program is looked up next to the package.
-                                string silientInstaller = directoryPath + "\\" + setupExe;
+                                if (installable) {
+                                    //BugFix: The purpose of the default locale mst is to ensure a uniform ProductName value in ARP.  This represents 
+                                    //the fallback language name.  Set the ProductDisplayName property and assume that some 
+                                    //installer(s) will always be English (yet may not have English alterations defined).  
+                                    product.ProductDisplayName = string.Empty;
+                                    if (File.Exists(mstPath)) {
+                                        product.ProductDisplayName = dbHandler.GetLocalizedProductName(mstPath);
+                                    }
 
-                                product.Args = silentInstallArgs;
-                                product.SetupPath = silientInstaller;
+                                    //Fallback is the english name.
+                                    if (product.ProductDisplayName == string.Empty) {
+                                        // An empty localized name, or no transform, falls back to the
+                                        // package's own ProductName.
+                                        product.ProductDisplayName = dbHandler.GetProperty("ProductName");
+                                    }
 
-                                // The same ProductCode with a different version is considered
-                                // again; only an exact code and version pair is skipped.
-                                if (false == IsDuplicate(product.ProductCode, product.ProductVersion)) {
-                                    // Installed means an Uninstall key named exactly by the
-                                    // ProductCode exists under HKLM.
-                                    if (true == IsProductInstalled(product.ProductCode)) {
-                                        product.ProductInstalledVersion = GetInstalledVersion(product.ProductCode);
-                                        // Only a strictly newer package is listed. Equal or older
-                                        // ones land in neither list. Both strings must parse as
-                                        // System.Version: "2.10" against "2.9" gives a positive
-                                        // result, while an empty DisplayVersion throws and ends
-                                        // this folder's scan.
-                                        if (CompareVersion(product.ProductVersion, product.ProductInstalledVersion) > 0) {
-                                            upgradableList.Add(product);
+                                    product.ProductName = dbHandler.GetProperty("ProductName");
+                                    product.ProductVersion = dbHandler.GetProperty("ProductVersion");
+                                    product.ProductCode = dbHandler.GetProperty("ProductCode");
+
+                                    // RunAutoLoader: "0" prohibits, "1" runs, "2" does not run; any
+                                    // other value sets no flag.
+                                    string launch = dbHandler.GetProperty("RunAutoLoader");
+                                    if (launch == "0") {
+                                        PROHIBIT = true;
+                                    }
+                                    if (launch == "1") {
+                                        RUN = true;
+                                    }
+                                    if (launch == "2") {
+                                        DONT_RUN = true;
+                                    }
+
+                                    // The last .exe that Directory.GetFiles returns for this folder
+                                    // becomes the setup program. "Setup.exe" is used only when the
+                                    // folder has no .exe at all.
+                                    string setupExe = "Setup.exe";
+                                    string[] aFile = Directory.GetFiles(fi.DirectoryName);
+                                    foreach (string cFile in aFile) {
+                                        FileInfo fiCheckExe = new FileInfo(cFile);
+                                        if (String.Compare(fiCheckExe.Extension, ".exe", true) == 0) {
+                                            setupExe = fiCheckExe.Name;
                                         }
                                     }
-                                    else {
-                                        product.ProductInstalledVersion = Resources.NotInstalled;
-                                        installableProductList.Add(product);
+
+                                    // /s silences the setup program; the quoted /qn after /v is the
+                                    // Windows Installer switch for no UI.
+                                    string silentInstallArgs = "/s /v\"/qn\"";
+                                    // directoryPath is the folder the .msi came from, so the setup
+                                    // program is looked up next to the package.
+                                    string silientInstaller = directoryPath + "\\" + setupExe;
+
+                                    product.Args = silentInstallArgs;
+                                    product.SetupPath = silientInstaller;
+
+                                    // The same ProductCode with a different version is considered
+                                    // again; only an exact code and version pair is skipped.
+                                    if (false == IsDuplicate(product.ProductCode, product.ProductVersion)) {
+                                        // Installed means an Uninstall key named exactly by the
+                                        // ProductCode exists under HKLM.
+                                        if (true == IsProductInstalled(product.ProductCode)) {
+                                            product.ProductInstalledVersion = GetInstalledVersion(product.ProductCode);
+                                            // Only a strictly newer package is listed. Equal or older
+                                            // ones land in neither list. Both strings must parse as
+                                            // System.Version: "2.10" against "2.9" gives a positive
+                                            // result, while an empty DisplayVersion throws and leaves
+                                            // this package out.
+                                            if (CompareVersion(product.ProductVersion, product.ProductInstalledVersion) > 0) {
+                                                upgradableList.Add(product);
+                                            }
+                                        }
+                                        else {
+                                            product.ProductInstalledVersion = Resources.NotInstalled;
+                                            installableProductList.Add(product);
+                                        }
                                     }
                                 }
                             }
-
-                            dbHandler.Dispose();
+                            catch (Exception) {
+                                // A package that cannot be read is left out; the rest of the folder is still scanned.
+                            }
+                            finally {
+                                dbHandler.Dispose();
+                            }
                         }
                     }
 
@@ -301,13 +304,11 @@ namespace Talrelor.DeploymentManager {
                         // One progress step per scanned folder, not per package.
                         UpdateProgressBar();
                     }
-                }
 
-                //Recursively call this function to traverse down all directories.
-                foreach (string sDir in Directory.GetDirectories(directoryPath)) {
-                    // Subfolders of DotNetFX are still visited; only that folder's own files are
-                    // skipped.
-                    InitializeProductList(sDir);
+                    //Recursively call this function to traverse down all directories.
+                    foreach (string sDir in Directory.GetDirectories(directoryPath)) {
+                        InitializeProductList(sDir);
+                    }
                 }
             }
             #pragma warning disable 56502
@@ -342,8 +343,7 @@ namespace Talrelor.DeploymentManager {
                             o.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
                             o.ProductInstalledVersion = RegistryUtil.RegGetValue(productPath, "DisplayVersion");
                             o.UninstallCommand = RegistryUtil.RegGetValue(productPath, "UninstallString");
-                            // The key name must contain a braced code; without one
-                            // ParseProductCode throws and the remaining keys are not read.
+                            // A key name without a braced code stands for itself.
                             o.ProductCode = ParseProductCode(productPath);
 
                             //Check to see from UninstallCommand string whether this is running from temp folder
@@ -360,7 +360,7 @@ namespace Talrelor.DeploymentManager {
                                     o.UninstallCommand = o.UninstallCommand.Replace("-l0x0409", string.Empty);
                                     o.UninstallCommand = o.UninstallCommand.Trim();
 
-                                    string[] trimBtweenUninstallAndArgs = { ".exe" };
+                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
 
                                     string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
                                     o.UninstallCommand = tempUninst[0];
@@ -371,11 +371,11 @@ namespace Talrelor.DeploymentManager {
                                     //We Append : .exe <Arguments> and z.Exe<spaces>/silent;
                                 }
                                 else if (o.UninstallCommand.ToUpper().Contains("MSIEXEC")) {
-                                    string[] trimBtweenUninstallAndArgs = { ".exe" };
-                                    // The split on ".exe" is case-sensitive. For example,
+                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
+                                    // The split finds ".exe" or ".EXE". For example,
                                     // "MsiExec.exe /X{code}" gives Args "/X{code} REMOVE=ALL /qn".
-                                    // A command without a lowercase ".exe" has no second element,
-                                    // so index 1 throws and ends the whole enumeration.
+                                    // A command without either has no second element, so index 1
+                                    // throws and ends the whole enumeration.
                                     string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
 
                                     o.UninstallCommand = tempUninst[0] + ".exe";
@@ -383,7 +383,7 @@ namespace Talrelor.DeploymentManager {
                                     o.Args = stringArgument.Trim();
                                 }
                                 else {
-                                    string[] trimBtweenUninstallAndArgs = { ".exe" };
+                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
                                     string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
                                     o.UninstallCommand = tempUninst[0] + ".exe";
                                     string stringArgument = tempUninst[1] + " /s";
@@ -498,10 +498,11 @@ namespace Talrelor.DeploymentManager {
         //Get ProductCode from RegKeyInstall string.
         private static string ParseProductCode(string regKeyInstall) {
             // For example, "...\Uninstall\{ABC}" gives '{' at start, '}' at end, and len = end -
-            // start + 1, which yields "{ABC}". Without braces IndexOf returns -1 and Substring
-            // throws.
+            // start + 1, which yields "{ABC}". Without braces the key's own name is returned.
             int startindex = regKeyInstall.IndexOf('{');
             int endindex = regKeyInstall.IndexOf('}');
+            if (startindex < 0 || endindex < startindex)
+                return regKeyInstall.Substring(regKeyInstall.LastIndexOf('\\') + 1);
 
             int len = (endindex - startindex) + 1;
 

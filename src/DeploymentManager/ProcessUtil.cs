@@ -46,6 +46,10 @@ namespace Talrelor.DeploymentManager {
                 p.StartInfo.RedirectStandardError = true;
 
                 p.Start();
+                // The redirected output is read as it comes, so a child that writes more than
+                // the pipe holds does not block on it.
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 p.WaitForExit();
 
                 retVal = p.ExitCode;
@@ -71,12 +75,15 @@ namespace Talrelor.DeploymentManager {
                 p.StartInfo.RedirectStandardError = true;
 
                 p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
 
                 if (true == wait) {
                     p.WaitForExit();
                 }
 
-                retVal = p.ExitCode;
+                // Without waiting there is no exit code yet; a started process counts as success.
+                retVal = wait ? p.ExitCode : 0;
                 p.Close();
             }
             catch (SystemException) {

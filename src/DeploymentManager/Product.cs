@@ -244,9 +244,15 @@ namespace Talrelor.DeploymentManager
             // it holds the number of characters copied, without the null.
             uint cnt = (uint)sb.Capacity;
 
-            // The result code is not checked. Whatever the buffer holds afterwards is returned,
-            // and an empty buffer yields an empty string.
-            MsiRecordGetString(m_handle.Handle, (uint)field, sb, ref cnt);
+            // An integer field reports sizeof(int) as its size whatever its digits, so a longer
+            // number gives ERROR_MORE_DATA (234) and, in cnt, the length it needs; it is read again.
+            // Any other result is not checked, and an empty buffer yields an empty string.
+            if (MsiRecordGetString(m_handle.Handle, (uint)field, sb, ref cnt) == 234)
+            {
+                sb = new System.Text.StringBuilder((int)cnt + 1);
+                cnt = (uint)sb.Capacity;
+                MsiRecordGetString(m_handle.Handle, (uint)field, sb, ref cnt);
+            }
 
             return sb.ToString();
         }

@@ -112,8 +112,9 @@ namespace Talrelor.DeploymentManager {
         public static string[] RegGetSubKeyNames(string root) {
             // There is no catch here: a missing key leaves r null, and the exception reaches the
             // caller.
-            RegistryKey r = Registry.LocalMachine.OpenSubKey(root);
-            return r.GetSubKeyNames();
+            using (RegistryKey r = Registry.LocalMachine.OpenSubKey(root)) {
+                return r.GetSubKeyNames();
+            }
         }
         #endregion
 

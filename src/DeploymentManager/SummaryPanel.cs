@@ -268,12 +268,12 @@ namespace Talrelor.DeploymentManager
 
 			FileUtil.WriteToLog(logMessage);
 			string messageOnError;
+			// Counts rows across the install, upgrade and remove loops, in the order they were added.
+			int index = 0;
 			if(WizardControllerRef.IsInstallAction())
 			{
-				int index = 0;
-
 				installableList = WizardControllerRef.GetSelectedInstallableProductList();
-				count = installableList.Count;
+				count = installableList != null ? installableList.Count : 0;
 				// With one product in the list there is nothing to stop after it, so the Stop
 				// button is disabled. count is the full list size, including unselected products.
 				if (count == 1) 
@@ -340,7 +340,7 @@ namespace Talrelor.DeploymentManager
 				}
 
 				upgradableList = WizardControllerRef.GetSelectedUpgradableProductList();
-				count = upgradableList.Count;
+				count = upgradableList != null ? upgradableList.Count : 0;
 				if (count == 1) 
 				{
 					DisableStopButton(false);
@@ -361,6 +361,7 @@ namespace Talrelor.DeploymentManager
 
 								// An upgrade first uninstalls the installed product with the same
 								// ProductCode, then runs the new setup.
+								errorCode = 0;
 								removableList = WizardControllerRef.GetRemovableProductList();
 								if (removableList != null)
 								{
@@ -372,10 +373,9 @@ namespace Talrelor.DeploymentManager
 										}
 									}
 								}
-								// The setup runs only when errorCode is 0 here. It is set by the
-								// matching uninstall above; if no removable product matches, it
-								// still holds whatever value was assigned before.
-								if (errorCode == 0)
+								// The setup runs when the matching uninstall above succeeded (0, or
+								// 3010 for success with a reboot required), or when none matches.
+								if (errorCode == 0 || errorCode == 3010)
 								{
 									errorCode = ProcessUtil.CreateProcess(upgrader.SetupPath, upgrader.Args);
 								}
@@ -413,14 +413,13 @@ namespace Talrelor.DeploymentManager
 			if(WizardControllerRef.IsRemoveAction())
 			{
 				removableList = WizardControllerRef.GetSelectedRemovableProductList();
-				count = removableList.Count;
+				count = removableList != null ? removableList.Count : 0;
 				if (count == 1) 
 				{
 					DisableStopButton(false);
 				}
 				if (removableList != null)
 				{
-					int index = 0;
 					foreach(Product remover in removableList)
 					{
 						if(remover.Selected)

@@ -264,12 +264,16 @@ namespace Talrelor.DeploymentManager
                     if (svc.ServiceName.ToUpper() == svcFindString.ToUpper() && svc.Status != ServiceControllerStatus.Running)
                     {
                         svc.Start();
-                        // There is no timeout, so this blocks until the service reports Running.
-                        svc.WaitForStatus(ServiceControllerStatus.Running);
+                        // A service that does not report Running within the service manager's
+                        // usual 30 seconds is left as it is.
+                        svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     }
                 }
             }
             catch (ArgumentException)
+            {
+            }
+            catch (System.ServiceProcess.TimeoutException)
             {
             }
         }
@@ -294,12 +298,15 @@ namespace Talrelor.DeploymentManager
                     if (svc.ServiceName.ToUpper() == svcFindString.ToUpper() && svc.Status == ServiceControllerStatus.Running)
                     {
                         svc.Stop();
-                        svc.WaitForStatus(ServiceControllerStatus.Stopped);
+                        svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         ret = true;
                     }
                 }
             }
             catch (ArgumentException)
+            {
+            }
+            catch (System.ServiceProcess.TimeoutException)
             {
             }
 
@@ -316,11 +323,13 @@ namespace Talrelor.DeploymentManager
                 // Backslashes and single quotes are escaped so the name stays inside the WQL
                 // string literal. A null name is treated as empty.
                 string escapedName = (svcName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'");
-                foreach (ManagementObject queryObj in mos.Get())
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedName + "'"))
+                using (ManagementObjectCollection services = mos.Get())
+                foreach (ManagementObject queryObj in services)
                 {
                     // Errors are written to the console and not rethrown.
-                    queryObj.Delete();
+                    using (queryObj)
+                        queryObj.Delete();
                 }
             }
             catch (Exception ex)

@@ -248,7 +248,7 @@ namespace Talrelor.DeploymentManager
 			{
 				if (nameMap.ContainsKey(nav.NavigateNextTarget))
 				{
-					wizardIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
+					nextIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
 				}
 				else
 				{
@@ -284,7 +284,7 @@ namespace Talrelor.DeploymentManager
 			{
 				if (nameMap.ContainsKey(nav.NavigateNextTarget))
 				{
-					wizardIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
+					nextIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
 				}
 				else
 				{
@@ -320,11 +320,11 @@ namespace Talrelor.DeploymentManager
 			{
 				if (nameMap.ContainsKey(nav.NavigateNextTarget))
 				{
-					wizardIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
+					nextIndex = wizardPanels.IndexOf(nameMap[nav.NavigateNextTarget]);
 				}
 				else
 				{
-					nextIndex = wizardPanels.Count;
+					return;
 				}
 			}
 

@@ -122,7 +122,16 @@ namespace Talrelor.DeploymentManager
             // Asked of the panel: the hidden links may have no window yet, and then they would be
             // shown from the worker thread.
             if (this.InvokeRequired)
-                this.Invoke(searchCompletedCallbackDeletegate);
+            {
+                // The wizard may have been closed during the search; then there is nothing to show.
+                try
+                {
+                    this.Invoke(searchCompletedCallbackDeletegate);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
             else
             {
                 this.SearchCompletedCallBackProc();

@@ -21,6 +21,13 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
+        {
+        }
+    }
+
     public class ServiceController
     {
         private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
@@ -92,6 +99,23 @@ namespace System.ServiceProcess
         {
             while (Status != desiredStatus)
             {
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>
+        /// Blocks until the service reports the given state, or throws TimeoutException once the
+        /// time is up.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now > end)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
                 Thread.Sleep(250);
             }
         }

@@ -4,9 +4,10 @@
  * It exports the msi.dll functions that the programs' Database, View, Record and MsiHandle
  * classes call while scanning packages, with the same names and the same string form:
  * their DllImports say CharSet.Auto, which Mono on Linux passes as UTF-8 (char *) and binds to
- * the undecorated name. Each call hands on to Debian's libmsi (msitools); a transform is read
- * with libgsf, which libmsi itself uses. Handles are small integers indexing a table of libmsi
- * objects; results are Windows error codes.
+ * the undecorated name; DM.exe's Installer opens a package with CharSet.Unicode, which Mono
+ * passes as UTF-16 and binds to the W name. Each call hands on to Debian's libmsi (msitools); a
+ * transform is read with libgsf, which libmsi itself uses. Handles are small integers indexing a
+ * table of libmsi objects; results are Windows error codes.
  */
 #include <stdint.h>
 #include <string.h>
@@ -20,6 +21,7 @@
 #define ERROR_OPEN_FAILED       110
 #define ERROR_MORE_DATA         234
 #define ERROR_NO_MORE_ITEMS     259
+#define ERROR_INSTALL_PACKAGE_OPEN_FAILED 1619
 #define ERROR_FUNCTION_FAILED   1627
 
 #define MSIDBOPEN_READONLY      0
@@ -337,19 +339,27 @@ unsigned int MsiViewFetch(MSIHANDLE view, MSIHANDLE *record)
     rec = libmsi_query_fetch(q, &err);
     if (!rec)
         return err ? error_code(err, ERROR_FUNCTION_FAILED) : ERROR_NO_MORE_ITEMS;
+    /* The column types go with the row, so MsiRecordDataSize can tell an integer field. */
+    g_object_set_data_full(G_OBJECT(rec), "types",
+                           libmsi_query_get_column_info(q, LIBMSI_COL_INFO_TYPES, NULL), g_object_unref);
     *record = alloc_handle(rec);
     return ERROR_SUCCESS;
 }
 
 /* Length of the field's text in bytes (the characters of this UTF-8 interface), 0 for a null
- * field. libmsi does not tell a field's type, so an integer field gives the length of its
- * digits where Windows gives sizeof(int). */
+ * field. As on Windows, an integer field of a fetched row (its column type i or I) gives
+ * sizeof(int), not the length of its digits. */
 unsigned int MsiRecordDataSize(MSIHANDLE record, unsigned int field)
 {
     LibmsiRecord *rec = get_handle(record, LIBMSI_TYPE_RECORD);
+    LibmsiRecord *types = rec ? g_object_get_data(G_OBJECT(rec), "types") : NULL;
+    char *type = types ? libmsi_record_get_string(types, field) : NULL;
     char *s = rec ? libmsi_record_get_string(rec, field) : NULL;
     unsigned int len = s ? strlen(s) : 0;
 
+    if (len && type && (type[0] == 'i' || type[0] == 'I'))
+        len = sizeof(int);
+    g_free(type);
     g_free(s);
     return len;
 }
@@ -380,6 +390,28 @@ unsigned int MsiRecordGetString(MSIHANDLE record, unsigned int field, char *buf,
     *count = len;
     g_free(s);
     return result;
+}
+
+/* The UI level is process-wide; the previous one is returned, as on Windows. */
+int MsiSetInternalUI(int level, void *window)
+{
+    static int current = 1;     /* INSTALLUILEVEL_DEFAULT */
+    int previous = current;
+
+    current = level;
+    return previous;
+}
+
+/* Opens the package read-only; its handle stands in for Windows' session handle and is closed
+ * by MsiCloseHandle. A missing or invalid package gives ERROR_INSTALL_PACKAGE_OPEN_FAILED. */
+unsigned int MsiOpenPackageW(const gunichar2 *package, MSIHANDLE *handle)
+{
+    char *path = g_utf16_to_utf8(package, -1, NULL, NULL, NULL);
+    LibmsiDatabase *db = path ? libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
+
+    g_free(path);
+    *handle = db ? alloc_handle(db) : 0;
+    return db ? ERROR_SUCCESS : ERROR_INSTALL_PACKAGE_OPEN_FAILED;
 }
 
 unsigned int MsiCloseHandle(MSIHANDLE handle)

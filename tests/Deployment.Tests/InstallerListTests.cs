@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -29,12 +30,15 @@ namespace Talrelor.Deployment.Tests
             return Path.GetDirectoryName(path);
         }
 
-        private static void Package(string dir, string file, int code, string name, string version, string ems = "001")
+        private static void Package(string dir, string file, int code, string name, string version, string ems = "001", string payload = null)
         {
             Directory.CreateDirectory(dir);
             string args = string.Format("-D Code={0} -D \"Name={1}\" -D Version={2} -D Maker=Talrelor -D Ems={3} -o \"{4}\" \"{5}\"",
                 Code(code), name, version, ems, Path.Combine(dir, file), Path.Combine(Source(), "Package.wxs"));
-            using (Process wixl = Process.Start(new ProcessStartInfo("wixl", args) { UseShellExecute = false }))
+            // wixl takes the payload, a file in dir, by a relative path only.
+            if (payload != null)
+                args = string.Format("-D \"Payload={0}\" {1}", payload, args);
+            using (Process wixl = Process.Start(new ProcessStartInfo("wixl", args) { UseShellExecute = false, WorkingDirectory = dir }))
             {
                 wixl.WaitForExit();
                 Assert.Equal(0, wixl.ExitCode);
@@ -109,6 +113,32 @@ namespace Talrelor.Deployment.Tests
             Assert.Equal("1.5", firmware.ProductInstalledVersion);
 
             Directory.Delete(medium, true);
+        }
+
+        [Fact]
+        public void PackageReaders_ReadIntegersWholeAndReportAFailedOpen()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dm-package-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "payload.bin"), new byte[123456]);
+            string package = Path.Combine(dir, "P.msi");
+            Package(dir, "P.msi", 31, "Payload ICS", "1.0.0", payload: "payload.bin");
+
+            // FileSize is an integer field, whose data size is that of an int, not of its digits.
+            using (Database db = new Database(package, Database.OpenMode.ReadOnly))
+            using (View view = new View(db, "SELECT `FileSize` FROM `File`"))
+            {
+                view.Execute();
+                using (Record record = view.Fetch())
+                    Assert.Equal("123456", record.GetString(1));
+            }
+
+            using (Installer installer = new Installer())
+            {
+                installer.OpenPackage(package);
+                Assert.Throws<Win32Exception>(() => installer.OpenPackage(Path.Combine(dir, "missing.msi")));
+            }
+            Directory.Delete(dir, true);
         }
 
         [Fact]

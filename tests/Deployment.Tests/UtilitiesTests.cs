@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Talrelor.Deployment;
 using Xunit;
@@ -32,6 +33,20 @@ namespace Talrelor.Deployment.Tests
             File.WriteAllBytes(file, new byte[20]);
             Assert.Throws<EndOfStreamException>(() => new FlashHeader(file));
             File.Delete(file);
+        }
+
+        [Fact]
+        public void CreateProcess_ReadsAwayOutputLargerThanThePipe()
+        {
+            // About 590 KB on each of stdout and stderr, far more than a pipe holds.
+            string script = "-c \"seq 1 100000; seq 1 100000 >&2\"";
+            Task<int> run = Task.Run(() => ProcessUtil.CreateProcess("/bin/sh", script));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(0, run.Result);
+
+            run = Task.Run(() => ProcessUtil.CreateProcess("/bin/sh", script, true));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(0, run.Result);
         }
 
         [Fact]

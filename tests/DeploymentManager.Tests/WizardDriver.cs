@@ -78,10 +78,10 @@ static class WizardDriver
                 .Any(l => l.Items.Count > 0 && l.Items[0].ImageIndex == (int)ProcessingType.PROCESSING);
             Click(Find("buttonStop"));
         }
-        // The summary page: answer every message until Finish replaces Next.
+        // The summary page: answer every message until Finish replaces Next and the work is done.
         while (true)
         {
-            yield return () => MessageBoxForm != null || (Button("finishButton").Enabled && !Button("nextButton").Visible);
+            yield return () => MessageBoxForm != null || (Button("finishButton").Enabled && !Button("nextButton").Visible && !Working);
             if (MessageBoxForm == null)
                 break;
             foreach (Func<bool> step in Answer("OK")) yield return step;
@@ -107,6 +107,17 @@ static class WizardDriver
     static Form MessageBoxForm
     {
         get { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible); }
+    }
+
+    static bool Working
+    {
+        get
+        {
+            Control summary = Find("listViewProducts");
+            while (!(summary is SummaryPanel))
+                summary = summary.Parent;
+            return ((Thread)typeof(SummaryPanel).GetField("worker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(summary)).IsAlive;
+        }
     }
 
     static Form Dialog

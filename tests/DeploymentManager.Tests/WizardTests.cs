@@ -11,6 +11,7 @@ public class WizardTests : IDisposable
     const string Alpha = "{11111111-2222-3333-4444-555555555555}";
     const string Beta = "{22222222-2222-3333-4444-555555555555}";
     const string AutoLoader = @"SOFTWARE\Talrelor\Instruments\Setup\AutoLoader=InstallPath=";
+    const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 
     readonly string root = Path.Combine(Path.GetTempPath(), "dmtest-" + Guid.NewGuid().ToString("N"));
@@ -33,19 +34,21 @@ public class WizardTests : IDisposable
         return Directory.CreateDirectory(Path.Combine(root, name)).FullName;
     }
 
-    // A package folder on the medium: the .msi and its setup program.
-    void Package(string name, string code, string version, int exitCode, int delay = 0)
+    // A package folder on the medium (path below it, ending in the package's name): the .msi and
+    // its setup program.
+    void Package(string path, string code, string version, int exitCode, int delay = 0, int output = 0)
     {
-        string folder = Directory.CreateDirectory(Path.Combine(media, name)).FullName;
+        string name = Path.GetFileName(path);
+        string folder = Directory.CreateDirectory(Path.Combine(media, path)).FullName;
         File.Copy(Path.Combine(Bin, name + ".msi"), Path.Combine(folder, name + ".msi"));
-        Program(folder, "setup.exe", code, name + " Tool", version, exitCode, delay);
+        Program(folder, "setup.exe", code, name + " Tool", version, exitCode, delay, output);
     }
 
-    void Program(string folder, string exe, string code, string name, string version, int exitCode, int delay = 0)
+    void Program(string folder, string exe, string code, string name, string version, int exitCode, int delay = 0, int output = 0)
     {
         File.Copy(Path.Combine(Bin, "FakeSetup.exe"), Path.Combine(folder, exe));
         if (code != null)
-            File.WriteAllLines(Path.Combine(folder, "product.txt"), new[] { code, name, version, exitCode.ToString(), delay.ToString() });
+            File.WriteAllLines(Path.Combine(folder, "product.txt"), new[] { code, name, version, exitCode.ToString(), delay.ToString(), output.ToString() });
     }
 
     // Installs an older version by running its setup, which writes the Uninstall entry.
@@ -75,9 +78,12 @@ public class WizardTests : IDisposable
     string Wizard(params string[] args)
     {
         Process p = Run(Path.Combine(Bin, "DeploymentManager.Tests.exe"), string.Join(" ", args.Select(a => "\"" + a + "\"")));
-        string output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(120000), output);
-        return output;
+        System.Threading.Tasks.Task<string> output = p.StandardOutput.ReadToEndAsync();
+        bool exited = p.WaitForExit(120000);
+        if (!exited)
+            p.Kill();
+        Assert.True(exited, output.Result);
+        return output.Result;
     }
 
     string Temp(string file)
@@ -124,16 +130,32 @@ public class WizardTests : IDisposable
     }
 
     [Fact]
-    public void FailingSetup_ShowsItsErrorCodeAndTheFailedIcon()
+    public void FailingSetup_ShowsItsErrorCodeAndTheFailedIcon_TheNextUpgradeStillRuns()
     {
-        Package("Alpha", Alpha, "2.1.0", 42);
+        // The failing setup also writes more than a pipe holds.
+        Package("Alpha", Alpha, "2.1.0", 42, output: 200000);
+        Package("Beta", Beta, "3.0.0", 0);
 
-        string output = Wizard("install");
+        // Beta is installed, but not as a removable product, so its upgrade has no uninstall.
+        string output = Wizard("install", Uninstall + Beta + "=DisplayVersion=2.0.0");
 
         Assert.Contains("message: Installing product Alpha Tool, version 2.1.0.Failed Error 2a", output);
-        Assert.Contains("summary Alpha Tool=FAILED", output);
+        Assert.Contains("summary Alpha Tool=FAILED;Beta Tool=COMPLETED", output);
+        Assert.Contains("Beta/setup.exe /s /v/qn", Temp("calls.txt"));
         Assert.Contains("main returned", output);
         Assert.Contains("Installing product Alpha Tool, version 2.1.0.Failed Error 2a", Temp("icop.log"));
+    }
+
+    [Fact]
+    public void Scan_LeavesOutOnlyThePackageItCannotCompare()
+    {
+        Package("Beta", Beta, "3.0.0", 0);
+        Package("Beta/Alpha", Alpha, "2.1.0", 0);
+
+        // A one-part installed version does not parse.
+        string output = Wizard("cancel", Uninstall + Beta + "=DisplayVersion=2");
+
+        Assert.Contains("options Alpha Tool|2.1.0|Not installed next=False", output);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 // Test program standing in for a product's setup, its uninstaller and the AutoLoader. Every start
 // is appended to %TEMP%\calls.txt.
-//   setup:     product.txt beside it gives ProductCode, DisplayName, DisplayVersion, exit code and
-//              milliseconds to run; on exit code 0 the product's Uninstall entry is written.
+//   setup:     product.txt beside it gives ProductCode, DisplayName, DisplayVersion, exit code,
+//              milliseconds to run and how many characters to write to stdout and to stderr; on
+//              exit code 0 the product's Uninstall entry is written.
 //   /x CODE:   deletes that Uninstall entry.
 using System;
 using System.IO;
@@ -28,6 +29,8 @@ static class FakeSetup
         string[] p = File.ReadAllLines(product);
         int exitCode = int.Parse(p[3]);
         System.Threading.Thread.Sleep(int.Parse(p[4]));
+        Console.Out.Write(new string('o', int.Parse(p[5])));
+        Console.Error.Write(new string('e', int.Parse(p[5])));
         if (exitCode == 0)
         {
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Uninstall + p[0]))
