@@ -227,14 +227,17 @@ public class WizardTests : IDisposable
     }
 
     [Fact]
-    public void LanguageSwitch_SetsTheUICulture_WhenTheLabApplicationIsInstalled()
+    public void LanguageSwitch_SetsTheUICultureAndProductNames_WhenTheLabApplicationIsInstalled()
     {
         string bin = Dir("empower");
         File.WriteAllText(Path.Combine(bin, "Empower.exe"), "");
+        Package("Disk1/Alpha", Alpha, "2.1.0", 0);
+        Run(Path.Combine(Bin, "transform"), "\"" + Path.Combine(media, "Disk1", "Alpha", "1041.mst") + "\" \"Alpha Werkzeug\"").WaitForExit();
 
         string output = Wizard("cancel", "/L-J", @"SOFTWARE\Talrelor\Empower=BinDirectory=" + bin);
 
         Assert.Contains("culture=ja", output);
+        Assert.Contains("options Alpha Werkzeug|2.1.0|Not installed", output);
     }
 
     [Fact]
