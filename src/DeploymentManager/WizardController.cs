@@ -324,14 +324,13 @@ namespace Talrelor.DeploymentManager
 				}
 				else
 				{
-					return;
+					nextIndex = wizardPanels.Count;
 				}
 			}
 
-			// No unvisited panels, bail out now
+			// An unknown next target leaves no panel to reset; Previous still goes back.
 			if (nextIndex == wizardPanels.Count)
 			{
-				Wizard_NavigateFinish(sender, e);
 				return;
 			}
 
