@@ -89,12 +89,12 @@ namespace Talrelor.Deployment
                 }
                 else if (((WizardData)this.DataContext).Operation == ACTION.Install)
                 {
-                    LicensePage liecense = new LicensePage((WizardData)this.DataContext);
-                    liecense.Return += new ReturnEventHandler<WizardResult>(wizardPage_Return);
+                    LicensePage licensePage = new LicensePage((WizardData)this.DataContext);
+                    licensePage.Return += new ReturnEventHandler<WizardResult>(wizardPage_Return);
                     if (this.NavigationService != null)
                     {
                         this.NavigationService.Navigating += new NavigatingCancelEventHandler(NavigationService_Navigating);
-                        this.NavigationService.Navigate(liecense);
+                        this.NavigationService.Navigate(licensePage);
                     }
                 }
                 else
