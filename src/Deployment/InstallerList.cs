@@ -140,7 +140,7 @@ namespace Talrelor.Deployment
                 product.RunAutoLoader = int.TryParse(db.GetProperty("RunAutoLoader"), out runAutoLoader) ? runAutoLoader : -1;
 
                 string minInfrastructure = db.GetProperty("MinInfrastructureVersion");
-                product.MinInfrastuctureVer = string.IsNullOrEmpty(minInfrastructure) ? null : new Version(minInfrastructure);
+                product.MinInfrastructureVer = string.IsNullOrEmpty(minInfrastructure) ? null : new Version(minInfrastructure);
 
                 string lcid = LanguageId();
                 string mstPath = Path.Combine(directoryPath, lcid + ".mst");

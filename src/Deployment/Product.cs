@@ -27,7 +27,7 @@ namespace Talrelor.Deployment
         public string UninstallArgs { get; set; }
         public string ShortName { get; set; }
         public string PackageDef { get; set; }
-        public Version MinInfrastuctureVer { get; set; }
+        public Version MinInfrastructureVer { get; set; }
 
         #region IDisposable
         public void Dispose()

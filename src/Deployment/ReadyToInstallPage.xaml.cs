@@ -1710,7 +1710,7 @@ namespace Talrelor.Deployment
                             {
                                 if (product.Selected)
                                 {
-                                    Version verTemp = product.MinInfrastuctureVer;
+                                    Version verTemp = product.MinInfrastructureVer;
 
                                     if ((verTemp != null) &&
                                         (verTemp.CompareTo(infraVer) > 0))
@@ -1723,7 +1723,7 @@ namespace Talrelor.Deployment
                             {
                                 if (product.Selected)
                                 {
-                                    Version verTemp = product.MinInfrastuctureVer;
+                                    Version verTemp = product.MinInfrastructureVer;
 
                                     if ((verTemp != null) &&
                                         (verTemp.CompareTo(infraVer) > 0))
