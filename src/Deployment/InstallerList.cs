@@ -323,44 +323,44 @@ namespace Talrelor.Deployment
                             continue;
                         }
 
-                        Product o = new Product();
-                        o.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
-                        o.ProductName = o.ProductDisplayName;
-                        o.ProductInstalledVersion = RegistryUtil.RegGetValue(productPath, "DisplayVersion");
-                        o.UninstallCommand = RegistryUtil.RegGetValue(productPath, "UninstallString");
+                        Product product = new Product();
+                        product.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
+                        product.ProductName = product.ProductDisplayName;
+                        product.ProductInstalledVersion = RegistryUtil.RegGetValue(productPath, "DisplayVersion");
+                        product.UninstallCommand = RegistryUtil.RegGetValue(productPath, "UninstallString");
 
                         // The key name must hold a braced code; without one Substring throws and
                         // the remaining keys are not read.
                         int start = subkey.IndexOf('{');
-                        o.ProductCode = subkey.Substring(start, subkey.IndexOf('}') - start + 1);
+                        product.ProductCode = subkey.Substring(start, subkey.IndexOf('}') - start + 1);
 
-                        if (IsSupportPackage(o.ProductDisplayName) || removable.ContainsKey(o.ProductCode))
+                        if (IsSupportPackage(product.ProductDisplayName) || removable.ContainsKey(product.ProductCode))
                         {
                             continue;
                         }
 
-                        if (o.UninstallCommand != "")
+                        if (product.UninstallCommand != "")
                         {
                             // The command is split after ".exe"; msiexec gets a quiet removal,
                             // any other uninstaller its own arguments plus /s.
-                            string command = o.UninstallCommand.Replace("\"", "");
+                            string command = product.UninstallCommand.Replace("\"", "");
                             int exe = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                             exe = exe < 0 ? command.Length : exe + 4;
                             string args = command.Substring(exe);
-                            o.UninstallCommand = command.Substring(0, exe).Trim();
+                            product.UninstallCommand = command.Substring(0, exe).Trim();
 
-                            if (o.UninstallCommand.ToUpper().Contains("MSIEXEC"))
+                            if (product.UninstallCommand.ToUpper().Contains("MSIEXEC"))
                             {
-                                o.Args = MsiExecUninstallArgs;
+                                product.Args = MsiExecUninstallArgs;
                             }
                             else
                             {
                                 args = args.Replace("-runfromtemp", "/clone_wait").Replace("-l0x0409", string.Empty);
-                                o.Args = (args.Replace("{", "{{").Replace("}", "}}") + " /s").Trim();
+                                product.Args = (args.Replace("{", "{{").Replace("}", "}}") + " /s").Trim();
                             }
                         }
 
-                        removable.Add(o.ProductCode, o);
+                        removable.Add(product.ProductCode, product);
                     }
                 }
             }
