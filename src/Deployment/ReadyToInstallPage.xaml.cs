@@ -60,7 +60,7 @@ namespace Talrelor.Deployment
 
         private delegate void UpdateWizardDataDelegate(object data);
 
-        private delegate void DisableStopButtonDelegate(object enable);
+        private delegate void EnableStopButtonDelegate(object enable);
 
         private delegate void EnableControlDelegate(object enable);
 
@@ -90,7 +90,7 @@ namespace Talrelor.Deployment
 
         private UpdateProgressListDelegate updateProgressListDelegate;
 
-        private DisableStopButtonDelegate disableStopButtonDelegate;
+        private EnableStopButtonDelegate enableStopButtonDelegate;
 
         private UpdateWizardDataDelegate updateWizardDataDelegate;
 
@@ -147,7 +147,7 @@ namespace Talrelor.Deployment
 
             this.updateProgressListDelegate = this.UpdateProgressList;
 
-            this.disableStopButtonDelegate = this.DisableStopButton;
+            this.enableStopButtonDelegate = this.EnableStopButton;
 
             this.updateWizardDataDelegate = this.UpdateWizardData;
 
@@ -641,7 +641,7 @@ namespace Talrelor.Deployment
                         {
                             // The Stop button is only enabled when more than one product is
                             // queued, because with a single item there is nothing left to skip.
-                            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.disableStopButtonDelegate, true);
+                            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.enableStopButtonDelegate, true);
                         }
                     }
 
@@ -691,7 +691,7 @@ namespace Talrelor.Deployment
                             {
                                 if (interactive)
                                 {
-                                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.disableStopButtonDelegate, false);
+                                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.enableStopButtonDelegate, false);
                                 }
                             }
 
@@ -1626,7 +1626,7 @@ namespace Talrelor.Deployment
                     {
                         if (interactive)
                         {
-                            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.disableStopButtonDelegate, true);
+                            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.enableStopButtonDelegate, true);
                         }
                     }
 
@@ -1847,7 +1847,7 @@ namespace Talrelor.Deployment
                                 {
                                     if (interactive)
                                     {
-                                        this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.disableStopButtonDelegate, false);
+                                        this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.enableStopButtonDelegate, false);
                                     }
                                 }
 
@@ -2153,7 +2153,7 @@ namespace Talrelor.Deployment
                                 {
                                     if (interactive)
                                     {
-                                        this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.disableStopButtonDelegate, false);
+                                        this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.enableStopButtonDelegate, false);
                                     }
                                 }
 
@@ -3568,7 +3568,7 @@ namespace Talrelor.Deployment
             }
         }
 
-        private void DisableStopButton(object enable)
+        private void EnableStopButton(object enable)
         {
             this.buttonStop.IsEnabled = (bool) enable;
         }
