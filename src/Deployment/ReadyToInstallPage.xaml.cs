@@ -2670,17 +2670,16 @@ namespace Talrelor.Deployment
 
                     this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.updateWizardDataDelegate, installInfo);
 
-                    string failureLogPath = string.Empty;
+                    string valueName = string.Empty;
 
                     if (notInstalled)
                     {
                         string subKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion";
 
-                        failureLogPath = "ProgramFilesDir";
+                        valueName = "ProgramFilesDir";
 
                         // Restores the ProgramFilesDir value saved before the installs.
-                        // failureLogPath only carries the value name here.
-                        RegistryUtil.RegSetValue(subKey, failureLogPath, programFilesDir);
+                        RegistryUtil.RegSetValue(subKey, valueName, programFilesDir);
                     }
 
                     this.InstallJavaRuntime(installInfo);
@@ -2702,9 +2701,9 @@ namespace Talrelor.Deployment
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, this.updateProgressMsgDelegate, Talrelor.Deployment.Properties.Resources.CompletingConfiguration);
                     }
 
-                    failureLogPath = "DependOnService";
+                    valueName = "DependOnService";
 
-                    RegistryUtil.RegDbRemoveValueFromMultiString("SYSTEM\\\\CurrentControlSet\\\\Services\\\\TalrelorService", failureLogPath, "TalrelorICSCompanionSvc");
+                    RegistryUtil.RegDbRemoveValueFromMultiString("SYSTEM\\\\CurrentControlSet\\\\Services\\\\TalrelorService", valueName, "TalrelorICSCompanionSvc");
 
                     if (isEmpower)
                     {
