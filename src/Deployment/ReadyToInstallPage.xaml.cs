@@ -54,9 +54,9 @@ namespace Talrelor.Deployment
 
         private delegate void UpdateProgressListDelegate(object product, object enable, object task, object error);
 
-        private delegate void UpdateProgressMaxDelegate(object action);
+        private delegate void UpdateProgressMaxDelegate(object max);
 
-        private delegate void UpdateProgressMsgDelegate(object action);
+        private delegate void UpdateProgressMsgDelegate(object message);
 
         private delegate void UpdateWizardDataDelegate(object data);
 
@@ -3539,19 +3539,19 @@ namespace Talrelor.Deployment
             this.textBlockReadyMsg.Text = status;
         }
 
-        private void UpdateProgressMsg(object action)
+        private void UpdateProgressMsg(object message)
         {
-            UpdateProgressMsgProc(action as string);
+            UpdateProgressMsgProc(message as string);
         }
 
-        private void UpdateProgressMsgProc(string action)
+        private void UpdateProgressMsgProc(string message)
         {
-            this.textBlockStatus.Text = action;
+            this.textBlockStatus.Text = message;
         }
 
-        private void UpdateProgressMax(object action)
+        private void UpdateProgressMax(object max)
         {
-            this.UpdateProgressMaxProc((double) action);
+            this.UpdateProgressMaxProc((double) max);
         }
 
         private void UpdateProgressMaxProc(double max)
