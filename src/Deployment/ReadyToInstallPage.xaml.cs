@@ -3514,19 +3514,19 @@ namespace Talrelor.Deployment
         /// </summary>
         private void ShowStatusMsg()
         {
-            string strTemp = string.Empty;
+            string progressText = string.Empty;
 
             if (((WizardData)(DataContext)).Operation == ACTION.Install)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Installing;
+                progressText = Talrelor.Deployment.Properties.Resources.Installing;
             }
             else if (((WizardData)(DataContext)).Operation == ACTION.Repair)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Repairing;
+                progressText = Talrelor.Deployment.Properties.Resources.Repairing;
             }
             else
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Removing;
+                progressText = Talrelor.Deployment.Properties.Resources.Removing;
             }
 
             string status = string.Format(Talrelor.Deployment.Properties.Resources.StatusMessage, Talrelor.Deployment.Properties.Resources.AppName);
@@ -3595,32 +3595,32 @@ namespace Talrelor.Deployment
         /// </summary>
         private void UpdateProgressListProc(string productCode, bool enable, Task task, bool error)
         {
-            string strTemp = string.Empty;
+            string progressText = string.Empty;
             string finalText = string.Empty;
 
             if (task == Task.Install)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Installing;
+                progressText = Talrelor.Deployment.Properties.Resources.Installing;
                 finalText = Talrelor.Deployment.Properties.Resources.Installed;
             }
             else if (task == Task.Upgrade)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Upgrading;
+                progressText = Talrelor.Deployment.Properties.Resources.Upgrading;
                 finalText = Talrelor.Deployment.Properties.Resources.Upgraded;
             }
             else if (task == Task.Deploy)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Deploy;
+                progressText = Talrelor.Deployment.Properties.Resources.Deploy;
                 finalText = Talrelor.Deployment.Properties.Resources.Deployed;
             }
             else if (task == Task.DeployEx)
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Deploying;
+                progressText = Talrelor.Deployment.Properties.Resources.Deploying;
                 finalText = Talrelor.Deployment.Properties.Resources.Deployed;
             }
             else 
             {
-                strTemp = Talrelor.Deployment.Properties.Resources.Removing;
+                progressText = Talrelor.Deployment.Properties.Resources.Removing;
                 finalText = Talrelor.Deployment.Properties.Resources.Removed;
             }
 
@@ -3713,16 +3713,16 @@ namespace Talrelor.Deployment
                                     
                                     if (task == Task.Install)
                                     {
-                                        item.InstalledVersion = strTemp;
+                                        item.InstalledVersion = progressText;
                                     }
                                     else if (task == Task.Upgrade)
                                     {
-                                        item.InstalledVersion = strTemp;
+                                        item.InstalledVersion = progressText;
                                         item.Version = item.Version;
                                     }
                                     else if (task == Task.DeployEx)
                                     {
-                                        item.InstalledVersion = strTemp;
+                                        item.InstalledVersion = progressText;
                                     }
                                     else 
                                     {
@@ -3730,7 +3730,7 @@ namespace Talrelor.Deployment
                                         // Version column, so Installed Version can show the
                                         // progress text.
                                         item.Version = item.InstalledVersion;
-                                        item.InstalledVersion = strTemp;
+                                        item.InstalledVersion = progressText;
                                     }
                                     
                                     uie.IsEnabled = false;
