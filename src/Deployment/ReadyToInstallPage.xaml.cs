@@ -3285,7 +3285,7 @@ namespace Talrelor.Deployment
             return exitCode;
         }
 
-        public static void PreventDeleteMst(Product p)
+        public static void PreventDeleteMst(Product product)
         {
             try
             {
@@ -3297,7 +3297,7 @@ namespace Talrelor.Deployment
                 // "/L1033" gives the transform file name "1033.mst".
                 Regex transformRegex = new Regex(@"/[L]\d{4}");
 
-                Match m = transformRegex.Match(p.Args);
+                Match m = transformRegex.Match(product.Args);
 
                 if (m.Success)
                 {
@@ -3310,7 +3310,7 @@ namespace Talrelor.Deployment
                 {
                     // The cached transform path is <Windows>\Installer\<ProductCode>\<n>.mst. That
                     // path is the value name removed from the TempPackages key.
-                    string toCacheFilePath = Path.Combine(msiExecPath, string.Format("{0}\\{1}", p.ProductCode, mstFile));
+                    string toCacheFilePath = Path.Combine(msiExecPath, string.Format("{0}\\{1}", product.ProductCode, mstFile));
 
                     RegistryUtil.RegDeleteValue("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\TempPackages", toCacheFilePath, SystemInfo.Is64BitOperatingSystem);
                 }
