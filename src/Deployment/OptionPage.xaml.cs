@@ -27,7 +27,7 @@ namespace Talrelor.Deployment
             try
             {
                 //Cloned object has saved on UI Stack
-                bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(wizardData.LastSource);
+                bordervisual.Child = Utilities.CloneFrameworkElement(wizardData.LastSource);
 
                 //Setting STORYBOARD AS RESOURCE 
                 Storyboard story1 = (Storyboard)this.FindResource("slideLeftToRight");
@@ -56,7 +56,7 @@ namespace Talrelor.Deployment
                 if (e.NavigationMode == NavigationMode.Back)
                 {
                     //Restore Object from the UI Stack
-                    bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(((WizardData)this.DataContext).LastSource);
+                    bordervisual.Child = Utilities.CloneFrameworkElement(((WizardData)this.DataContext).LastSource);
                     Storyboard story1 = (Storyboard)FindResource("slideRightToLeft");
                     BeginStoryboard(story1);
                 }

@@ -123,7 +123,7 @@ namespace Talrelor.Deployment
             {
                 if (!wizardData.DmParams.Silent)
                 {
-                    bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(wizardData.LastSource);
+                    bordervisual.Child = Utilities.CloneFrameworkElement(wizardData.LastSource);
                     Storyboard sb = (Storyboard)FindResource("slideLeftToRight");
 
                     if (LayoutRoot != null)
@@ -180,7 +180,7 @@ namespace Talrelor.Deployment
             {
                 if (e.NavigationMode == NavigationMode.Back)
                 {
-                    bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(((WizardData)DataContext).LastSource);
+                    bordervisual.Child = Utilities.CloneFrameworkElement(((WizardData)DataContext).LastSource);
                     Storyboard sb = (Storyboard)this.FindResource("slideRightToLeft");
                     this.BeginStoryboard(sb);
                 }

@@ -18,7 +18,7 @@ namespace Talrelor.Deployment
                 // Shows a snapshot of the previous page's layout in the overlay border, which is
                 // hit-test invisible, while the slide-in storyboard plays; any failure here, such
                 // as a missing resource, only skips the animation.
-                this.bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(wizardData.LastSource);
+                this.bordervisual.Child = Utilities.CloneFrameworkElement(wizardData.LastSource);
                 Storyboard storyboard = (Storyboard)this.FindResource("slideLeftToRight");
                 this.LayoutRoot.BeginStoryboard(storyboard);
             }
@@ -48,7 +48,7 @@ namespace Talrelor.Deployment
             {
                 if (e.NavigationMode == NavigationMode.Back)
                 {
-                    this.bordervisual.Child = (UIElement)Utilities.CloneFrameworkElement(((WizardData)this.DataContext).LastSource);
+                    this.bordervisual.Child = Utilities.CloneFrameworkElement(((WizardData)this.DataContext).LastSource);
                     Storyboard storyboard = (Storyboard)this.FindResource("slideRightToLeft");
                     this.BeginStoryboard(storyboard);
                 }
