@@ -428,36 +428,36 @@ namespace Talrelor.Deployment
         /// </summary>
         private void ListViewItem_Selected(object sender, RoutedEventArgs e)
         {
-            ProductInfo info1 = listViewICS.SelectedItem as ProductInfo;
-            string info2 = String.Empty;
+            ProductInfo info = listViewICS.SelectedItem as ProductInfo;
+            string productName = String.Empty;
             this.textBlockDesc.Text = String.Empty;
             this.groupBoxDescription.Header = Properties.Resources.ICSDescription;
-            if (info1 != null)
+            if (info != null)
             {
                 try
                 {
-                    if (info1.Action.ToUpper().Contains("INSTALL"))
+                    if (info.Action.ToUpper().Contains("INSTALL"))
                     {
-                        info2 = ((this.DataContext as WizardData).ICSInstallableList[info1.ProductCode] as Product).ProductName;
-                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(info2))
+                        productName = ((this.DataContext as WizardData).ICSInstallableList[info.ProductCode] as Product).ProductName;
+                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(productName))
                         {
-                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[info2];
+                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[productName];
                         }
                     }
-                    if (info1.Action.ToUpper().Contains("UPGRADE"))
+                    if (info.Action.ToUpper().Contains("UPGRADE"))
                     {
-                        info2 = ((this.DataContext as WizardData).ICSUpgradableList[info1.ProductCode] as Product).ProductName;
-                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(info2))
+                        productName = ((this.DataContext as WizardData).ICSUpgradableList[info.ProductCode] as Product).ProductName;
+                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(productName))
                         {
-                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[info2];
+                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[productName];
                         }
                     }
-                    if (info1.Action.ToUpper().Contains("REMOVE"))
+                    if (info.Action.ToUpper().Contains("REMOVE"))
                     {
-                        info2 = ((this.DataContext as WizardData).ICSRemovableList[info1.ProductCode] as Product).ProductName;
-                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(info2))
+                        productName = ((this.DataContext as WizardData).ICSRemovableList[info.ProductCode] as Product).ProductName;
+                        if ((this.DataContext as WizardData).ICSDescription.ContainsKey(productName))
                         {
-                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[info2];
+                            this.textBlockDesc.Text = (this.DataContext as WizardData).ICSDescription[productName];
                         }
                     }
                 }
