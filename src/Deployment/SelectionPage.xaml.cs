@@ -284,28 +284,28 @@ namespace Talrelor.Deployment
                       
                         //Do not include the selectd ms in to new list to make sure it is always installed
                         (this.DataContext as WizardData).ICSInstallableList.Remove(msSelection.SelectedProduct.ProductCode);
-                        IDictionary<string, object> dataEntry = new Dictionary<string, object>();
+                        IDictionary<string, object> newList = new Dictionary<string, object>();
                         foreach (Product data in (this.DataContext as WizardData).ICSInstallableList.Values)
                         {
-                            dataEntry.Add(data.ProductCode, data);
+                            newList.Add(data.ProductCode, data);
                         }
-                        dataEntry.Add(msSelection.SelectedProduct.ProductCode, msSelection.SelectedProduct);
+                        newList.Add(msSelection.SelectedProduct.ProductCode, msSelection.SelectedProduct);
                         (this.DataContext as WizardData).ICSInstallableList.Clear();
-                        (this.DataContext as WizardData).ICSInstallableList = dataEntry;
+                        (this.DataContext as WizardData).ICSInstallableList = newList;
                     }
                     if ((this.DataContext as WizardData).ICSUpgradableList.ContainsKey(msSelection.SelectedProduct.ProductCode))
                     {
                         (this.DataContext as WizardData).DefaultMsDetector = msSelection.SelectedProduct.ProductCode;
                         
                         (this.DataContext as WizardData).ICSUpgradableList.Remove(msSelection.SelectedProduct.ProductCode);
-                        IDictionary<string, object> dataEntry = new Dictionary<string, object>();
+                        IDictionary<string, object> newList = new Dictionary<string, object>();
                         foreach (Product data in (this.DataContext as WizardData).ICSUpgradableList.Values)
                         {
-                            dataEntry.Add(data.ProductCode, data);
+                            newList.Add(data.ProductCode, data);
                         }
-                        dataEntry.Add(msSelection.SelectedProduct.ProductCode, msSelection.SelectedProduct);
+                        newList.Add(msSelection.SelectedProduct.ProductCode, msSelection.SelectedProduct);
                         (this.DataContext as WizardData).ICSUpgradableList.Clear();
-                        (this.DataContext as WizardData).ICSUpgradableList = dataEntry;
+                        (this.DataContext as WizardData).ICSUpgradableList = newList;
                     }
                 }
             }
