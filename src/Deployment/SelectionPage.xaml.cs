@@ -504,15 +504,15 @@ namespace Talrelor.Deployment
                 else
                 {
                     // If firmware is selected individually, do not break that selection
-                    var temp = false;
+                    var icsListed = false;
                     foreach (ProductInfo info2 in this.listViewICS.Items)
                     {
                         if (info2.Group != "ICS Firmware" && info2.ICS == info.ProductDisplayName)
                         {
-                            temp = true;
+                            icsListed = true;
                         }
                     }
-                    if (!temp)
+                    if (!icsListed)
                     {
                         info.Select = (info.Select ? false : true);
                     }
