@@ -23,8 +23,8 @@ namespace Talrelor.Deployment
             IntPtr hDb;
             // UI level 2 selects no UI. This setting is process-wide, so it also affects later
             // installer calls.
-            int buttons = 2;
-            SetInternalUI(buttons, IntPtr.Zero);
+            int uiLevel = 2;
+            SetInternalUI(uiLevel, IntPtr.Zero);
             UInt32 result = MsiOpenPackage(package, out hDb);
             if (result != ERROR_SUCCESS)
                 throw new Win32Exception((int)result);
@@ -39,8 +39,8 @@ namespace Talrelor.Deployment
         /// </summary>
         public static void OpenPackage(String package, out IntPtr handle)
         {
-            int buttons = 2;
-            SetInternalUI(buttons, IntPtr.Zero);
+            int uiLevel = 2;
+            SetInternalUI(uiLevel, IntPtr.Zero);
             UInt32 result = MsiOpenPackage(package, out handle);
             if (result != ERROR_SUCCESS)
                 throw new Win32Exception((int)result);
