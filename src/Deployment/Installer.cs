@@ -83,19 +83,19 @@ namespace Talrelor.Deployment
         {
             IntPtr hDb;
             OpenPackage(package, out hDb);
-            MsiHandle m_handle = new MsiHandle(hDb);
+            MsiHandle handle = new MsiHandle(hDb);
             
             int propValueLength = MaxPathLength;
             StringBuilder propertyValue = new StringBuilder(propValueLength);
 
-            UInt32 result = MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+            UInt32 result = MsiGetProductProperty(handle.Handle, property, propertyValue, ref propValueLength);
             if (result == ERROR_MORE_DATA)
             {
                 propertyValue = new StringBuilder(++propValueLength);
-                result = MsiGetProductProperty(m_handle.Handle, property, propertyValue, ref propValueLength);
+                result = MsiGetProductProperty(handle.Handle, property, propertyValue, ref propValueLength);
             }
 
-            m_handle.Dispose();
+            handle.Dispose();
 
             return result == ERROR_SUCCESS ? propertyValue.ToString() : null;
         }
