@@ -58,18 +58,18 @@ namespace Talrelor.Deployment
       /// </summary>
       public int CompareTo(Object obj)
       {
-        Product c = (Product)obj;
+        Product other = (Product)obj;
     
-        int r;
-        r = ProductName.CompareTo(c.ProductName);
+        int result;
+        result = ProductName.CompareTo(other.ProductName);
        
           
-        if (r == 0)
+        if (result == 0)
         {
-            r = ProductName.CompareTo(c.ProductName);
+            result = ProductName.CompareTo(other.ProductName);
 
         }
-        return r;
+        return result;
 
        }
    
