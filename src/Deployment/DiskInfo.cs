@@ -57,11 +57,11 @@ namespace Talrelor.Deployment
         #region
         public event PropertyChangedEventHandler PropertyChanged;
        
-        private void OnPropertyChanged(string p)
+        private void OnPropertyChanged(string propertyName)
         {
             // The event is null until something subscribes.
             if (PropertyChanged != null)
-                PropertyChanged(this, new PropertyChangedEventArgs(p));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 #endregion
     }

@@ -288,10 +288,10 @@ namespace Talrelor.Deployment
         /// <summary>
         /// A null handler, meaning no subscribers, is skipped.
         /// </summary>
-        private void OnPropertyChanged(string p)
+        private void OnPropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(p));            
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));            
         }
     }
 
