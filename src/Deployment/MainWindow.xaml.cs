@@ -165,15 +165,15 @@ namespace Talrelor.Deployment
             {
                 Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent));
 
-                string tmp = string.Empty;
+                string quotedArg = string.Empty;
                 string args = string.Empty;
 
                 // Rebuilds the command line for the log by quoting any argument that contains a
                 // space. For example, the arguments /s and C:\My Logs give: /s "C:\My Logs".
                 foreach (string arg in App.Args)
                 {
-                    tmp = arg.Contains(" ") ? string.Format("\"{0}\"", arg) : arg;
-                    args = string.CompareOrdinal(args, string.Empty) == 0 ? tmp : string.Format("{0} {1}", args, tmp);
+                    quotedArg = arg.Contains(" ") ? string.Format("\"{0}\"", arg) : arg;
+                    args = string.CompareOrdinal(args, string.Empty) == 0 ? quotedArg : string.Format("{0} {1}", args, quotedArg);
                 }
 
                 Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogCommandLine, "\t", args));
@@ -255,27 +255,27 @@ namespace Talrelor.Deployment
                     // silent operation, so dump using header to log files.
                     Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent));
                     Logger.WriteToLog(string.Format(Properties.Resources.LogUILevel, "\t", Properties.Resources.UILevelSilent), format: false, heading: false);
-                    string tmp = string.Empty;
+                    string quotedArg = string.Empty;
                     string silentArgs = string.Empty;
 
                     Array.ForEach(App.Args, delegate(string arg)
                     {
                     if (arg.Contains(" "))
                     {
-                        tmp = string.Format("\"{0}\"", arg);
+                        quotedArg = string.Format("\"{0}\"", arg);
                     }
                     else
                     {
-                        tmp = arg;
+                        quotedArg = arg;
                     }
 
                     if (string.CompareOrdinal(silentArgs, string.Empty) == 0)
                     {
-                        silentArgs = tmp;
+                        silentArgs = quotedArg;
                     }
                     else
                     {
-                        silentArgs = string.Format("{0} {1}", silentArgs, tmp);
+                        silentArgs = string.Format("{0} {1}", silentArgs, quotedArg);
                     }
                     });
                     Logger.WriteToEmpowerLog(string.Format(Properties.Resources.LogCommandLine, "\t", silentArgs));
