@@ -239,13 +239,13 @@ namespace Talrelor.Deployment {
                 uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int) in32or64key, out ikey);
 
                 if (lResult != 0) return -1;
-                uint cbLen = ((uint) dwType);
+                uint valueType = ((uint) dwType);
 
                 StringBuilder sb = new StringBuilder(1024);
                 sb.Append(cbData);
                 // Character count plus one for the terminator: "abc" gives 4.
                 uint len = (uint)sb.Length + 1;
-                RegSetValueEx(ikey, lpValueName, 0, cbLen, sb, len);
+                RegSetValueEx(ikey, lpValueName, 0, valueType, sb, len);
             }
             finally {
                 if (ikey != IntPtr.Zero) {
@@ -268,12 +268,12 @@ namespace Talrelor.Deployment {
                 if (lResult != 0) return -1;
 
                 // dwType is passed unchanged as the registry type code.
-                uint cbLen = ((uint)dwType);
+                uint valueType = ((uint)dwType);
 
                 StringBuilder sb = new StringBuilder(1024);
                 sb.Append(value);
                 uint len = (uint)sb.Length + 1;
-                RegSetValueEx(ikey, lpValueName, 0, cbLen, sb, len);
+                RegSetValueEx(ikey, lpValueName, 0, valueType, sb, len);
             }
             finally
             {
