@@ -150,12 +150,12 @@ namespace Talrelor.Deployment {
                     return null;
                 }
 
-                // size receives the value type. length is the buffer size in bytes, so a value
+                // valueType receives the value type. length is the buffer size in bytes, so a value
                 // larger than 1024 bytes does not fit.
-                uint size = 0;
+                uint valueType = 0;
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
-                if (RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length) != 0) return null;
+                if (RegQueryValueEx(ikey, inPropertyName, 0, ref valueType, dataAsUni, ref length) != 0) return null;
                 string returnVal = dataAsUni.ToString();
                 return returnVal;
             }
@@ -179,10 +179,10 @@ namespace Talrelor.Deployment {
                 uint lResult = RegOpenKeyEx(inHive, inKeyName, 0, (int) ((uint) RegSAM.QueryValue | (uint) in32or64key), out ikey);
                 if (lResult != 0) return null;
 
-                uint size = 0;
+                uint valueType = 0;
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
-                if (RegQueryValueEx(ikey, inPropertyName, 0, ref size, dataAsUni, ref length) != 0) return null;
+                if (RegQueryValueEx(ikey, inPropertyName, 0, ref valueType, dataAsUni, ref length) != 0) return null;
                 string returnVal = dataAsUni.ToString();
                 return returnVal;
             }
