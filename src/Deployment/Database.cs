@@ -85,9 +85,7 @@ namespace Talrelor.Deployment
             // flag, so this call must come before the query.
             ApplyTransform(mstPath, (int)ErrorConditions.MsitransformErrorViewtransform);
 
-            string prodName = ExecuteMsiDbQuery(query);
-
-            return prodName;
+            return ExecuteMsiDbQuery(query);
         }
         #endregion
 

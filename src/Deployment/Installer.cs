@@ -106,8 +106,7 @@ namespace Talrelor.Deployment
         public static UInt32 InstallProduct(string packagePath, string commandLine)
         {
             SetInternalUI(2, IntPtr.Zero);
-            UInt32 hr = MsiInstallProduct(packagePath, commandLine);
-            return hr;
+            return MsiInstallProduct(packagePath, commandLine);
         }
 
         #endregion

@@ -526,8 +526,7 @@ namespace Talrelor.Deployment
             // reads "DM [02:05:07:042 PM]: text"; tt follows the current culture.
             const string format = "hh:mm:ss:fff tt";
             DateTime now = DateTime.Now;
-            var newMessage = string.Format("DM [{0}]: {1}", now.ToString(format), message);
-            return newMessage;
+            return string.Format("DM [{0}]: {1}", now.ToString(format), message);
         }
 
         /// <summary>
@@ -633,12 +632,11 @@ namespace Talrelor.Deployment
         {
             string source = "Talrelor ICS Deployment Manager";
             string sLog = "Application";
-            string error = msg;
 
             if (!EventLog.SourceExists(source))
                 EventLog.CreateEventSource(source, sLog);
 
-            EventLog.WriteEntry(source, error, level, eventID);
+            EventLog.WriteEntry(source, msg, level, eventID);
         }
 
         /// <summary>

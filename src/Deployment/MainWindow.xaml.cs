@@ -209,7 +209,7 @@ namespace Talrelor.Deployment
             {
                 if (!App.dmParams.Silent)
                 {
-                    MessageBoxResult result = MessageBox.Show(Properties.Resources.AdminPrivilege, Properties.Resources.TalrelorInstrumentDrivers, MessageBoxButton.OK);
+                    MessageBox.Show(Properties.Resources.AdminPrivilege, Properties.Resources.TalrelorInstrumentDrivers, MessageBoxButton.OK);
                 }
                 else
                 {
@@ -237,7 +237,7 @@ namespace Talrelor.Deployment
                 if (App.dmParams.DisplayHelp)
                 {
                     msg = Properties.Resources.CommandLineArguments.Replace("#VER#", System.Windows.Forms.Application.ProductVersion);
-                    var result = MessageBox.Show(msg, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(msg, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {

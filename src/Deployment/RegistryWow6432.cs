@@ -156,8 +156,7 @@ namespace Talrelor.Deployment {
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
                 if (RegQueryValueEx(ikey, inPropertyName, 0, ref valueType, dataAsUni, ref length) != 0) return null;
-                string returnVal = dataAsUni.ToString();
-                return returnVal;
+                return dataAsUni.ToString();
             }
             finally {
                 if (ikey != IntPtr.Zero) {
@@ -183,8 +182,7 @@ namespace Talrelor.Deployment {
                 uint length = 1024;
                 StringBuilder dataAsUni = new StringBuilder(1024);
                 if (RegQueryValueEx(ikey, inPropertyName, 0, ref valueType, dataAsUni, ref length) != 0) return null;
-                string returnVal = dataAsUni.ToString();
-                return returnVal;
+                return dataAsUni.ToString();
             }
             finally {
                 if (ikey != IntPtr.Zero) {
