@@ -2603,11 +2603,11 @@ namespace Talrelor.Deployment
                                                                               source.ProductCode ==
                                                                               firmware.ProductCode).FirstOrDefault().Version
                                                         = firmware.ProductVersion;
-                                                var q = this.Dispatcher.Invoke(() => (from CollectionViewGroup cvg in listViewICSStatus.Items.Groups
+                                                var rows = this.Dispatcher.Invoke(() => (from CollectionViewGroup cvg in listViewICSStatus.Items.Groups
                                                         from ProductInfo info in cvg.Items
                                                         select new { cvg, info }).ToList());
 
-                                                foreach (var item in q.Where(fv => fv.info.ProductCode == firmware.ProductCode).Select(ge => ge.info))
+                                                foreach (var item in rows.Where(row => row.info.ProductCode == firmware.ProductCode).Select(row => row.info))
                                                 {
                                                     if (!bError)
                                                     {
