@@ -92,8 +92,8 @@ namespace Talrelor.DeploymentManager
 				// is already set on the next panel when the wizard moves there.
 				p.NavigateLinkLabelInstall.Click += Wizard_NavigateLinkLabelInstall;
 				p.NavigateLinkLabelInstall.Click += Wizard_NavigateNext;
-				p.NaviageteLinkLabelRemove.Click += Wizard_NavigateLinkLabelRemove;
-				p.NaviageteLinkLabelRemove.Click += Wizard_NavigateNext;
+				p.NavigateLinkLabelRemove.Click += Wizard_NavigateLinkLabelRemove;
+				p.NavigateLinkLabelRemove.Click += Wizard_NavigateNext;
 			}
 		}
 

@@ -228,7 +228,7 @@ namespace Talrelor.DeploymentManager
 
 
         [Browsable(false)]
-        public virtual Control NaviageteLinkLabelRemove
+        public virtual Control NavigateLinkLabelRemove
         {
             get { return this.linkLabelRemove; }
         }
