@@ -10,7 +10,7 @@ namespace Talrelor.DeploymentManager
     class Product : IDisposable
     {
         bool selected;
-        string productDiplayName;
+        string productDisplayName;
         string productName;
         string productCode;
         string productVersion;
@@ -35,8 +35,8 @@ namespace Talrelor.DeploymentManager
 
         public string ProductDisplayName
         {
-            get { return productDiplayName; }
-            set { productDiplayName = value; }
+            get { return productDisplayName; }
+            set { productDisplayName = value; }
         }
 
         public string ProductName
