@@ -25,7 +25,7 @@ namespace Talrelor.DeploymentManager {
         ProgressBar status;
 
         //Used to update Progress Bar when we the it traverse folder in the CD.
-        UpdateProgressBarDeletegate updateProgressBarDeletegate;
+        UpdateProgressBarDelegate updateProgressBarDelegate;
 
         //Values of the RunAutoLoader property found in the packages.
         private bool PROHIBIT = false;
@@ -60,7 +60,7 @@ namespace Talrelor.DeploymentManager {
 
             // Only this constructor creates the delegate. With the parameterless one it stays null
             // and the scan skips every progress update.
-            updateProgressBarDeletegate = new UpdateProgressBarDeletegate(UpdateProgressBarProc);
+            updateProgressBarDelegate = new UpdateProgressBarDelegate(UpdateProgressBarProc);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace Talrelor.DeploymentManager {
                     }
 
                     //Update ProgressBar if it is a valid directory.
-                    if (updateProgressBarDeletegate != null) {
+                    if (updateProgressBarDelegate != null) {
                         // One progress step per scanned folder, not per package.
                         UpdateProgressBar();
                     }
@@ -419,7 +419,7 @@ namespace Talrelor.DeploymentManager {
 
 
         //Generate delegates for Calling UpdateProgressBar
-        delegate void UpdateProgressBarDeletegate();
+        delegate void UpdateProgressBarDelegate();
 
         // A call to this method will be marshalled via Windows message to the main GUI thread,
         //   where the actual processing will take place.
@@ -427,7 +427,7 @@ namespace Talrelor.DeploymentManager {
             // Invoke blocks the scanning thread until the UI thread has drawn the step.
             if (status.InvokeRequired == true) {
                 //Switch threads.
-                status.Invoke(updateProgressBarDeletegate);
+                status.Invoke(updateProgressBarDelegate);
             }
             else {
                 UpdateProgressBarProc();

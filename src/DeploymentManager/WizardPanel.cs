@@ -69,7 +69,7 @@ namespace Talrelor.DeploymentManager
             clock.Stop();
             clock.Tick += new System.EventHandler(this.Timer_Tick);
             searchCompletedCallbackDeletegate = new SearchCompletedCallbackDelete(SearchCompletedCallBackProc);
-            updateProgressBarDeletegate = new UpdateProgressBarDeletegate(UpdateProgressBarProc);
+            updateProgressBarDelegate = new UpdateProgressBarDelegate(UpdateProgressBarProc);
             this.ResumeLayout(false);
         }
 
@@ -188,12 +188,12 @@ namespace Talrelor.DeploymentManager
             }
         }
 
-        delegate void UpdateProgressBarDeletegate();
-        private UpdateProgressBarDeletegate updateProgressBarDeletegate;
+        delegate void UpdateProgressBarDelegate();
+        private UpdateProgressBarDelegate updateProgressBarDelegate;
         private void UpdateProgressBar()
         {
             if (this.progressBarLoad.InvokeRequired)
-                progressBarLoad.Invoke(updateProgressBarDeletegate);
+                progressBarLoad.Invoke(updateProgressBarDelegate);
             else
             {
                 this.UpdateProgressBarProc();
