@@ -14,8 +14,8 @@ namespace Talrelor.DeploymentManager
     public class WizardPanel : DesignablePanel
     {
         private string description;
-        delegate void SearchCompletedCallbackDelete();
-        private SearchCompletedCallbackDelete searchCompletedCallbackDeletegate;
+        delegate void SearchCompletedCallbackDelegate();
+        private SearchCompletedCallbackDelegate searchCompletedCallbackDelegate;
         private Thread worker = null;
         private System.Windows.Forms.Timer clock;
 
@@ -68,7 +68,7 @@ namespace Talrelor.DeploymentManager
             clock.Interval = 10;
             clock.Stop();
             clock.Tick += new System.EventHandler(this.Timer_Tick);
-            searchCompletedCallbackDeletegate = new SearchCompletedCallbackDelete(SearchCompletedCallBackProc);
+            searchCompletedCallbackDelegate = new SearchCompletedCallbackDelegate(SearchCompletedCallBackProc);
             updateProgressBarDelegate = new UpdateProgressBarDelegate(UpdateProgressBarProc);
             this.ResumeLayout(false);
         }
@@ -126,7 +126,7 @@ namespace Talrelor.DeploymentManager
                 // The wizard may have been closed during the search; then there is nothing to show.
                 try
                 {
-                    this.Invoke(searchCompletedCallbackDeletegate);
+                    this.Invoke(searchCompletedCallbackDelegate);
                 }
                 catch (InvalidOperationException)
                 {
