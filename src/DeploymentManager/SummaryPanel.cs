@@ -18,7 +18,7 @@ namespace Talrelor.DeploymentManager
 		private System.Threading.Thread worker = null;
 		private UpdateProgressBarDelegate updateProgressBarDelegate = null;
 		private ShowProcessingListDelegate showProcessingListDelegate = null;
-		private DisableStopButtonDelete disableStopButtonDelegate = null;
+		private DisableStopButtonDelegate disableStopButtonDelegate = null;
 
 		private string description;
 		private System.Windows.Forms.Timer clock;
@@ -63,7 +63,7 @@ namespace Talrelor.DeploymentManager
 		{
 			showProcessingListDelegate = new ShowProcessingListDelegate(ShowProcessingListProc);
 			updateProgressBarDelegate = new UpdateProgressBarDelegate(UpdateProgressBarProc);
-			disableStopButtonDelegate = new DisableStopButtonDelete(DisableStopButtonProc);
+			disableStopButtonDelegate = new DisableStopButtonDelegate(DisableStopButtonProc);
 
 			imageList = new System.Windows.Forms.ImageList();
 			this.Name = description;
@@ -756,7 +756,7 @@ namespace Talrelor.DeploymentManager
 		#region Delegate
 		private delegate void ShowProcessingListDelegate(int index, bool flip);
 		private delegate void UpdateProgressBarDelegate();
-		private delegate void DisableStopButtonDelete(bool finish);
+		private delegate void DisableStopButtonDelegate(bool finish);
 		#endregion
 
 	}
