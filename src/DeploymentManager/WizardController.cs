@@ -458,16 +458,16 @@ namespace Talrelor.DeploymentManager
 		/// </summary>
 		public ArrayList GetInstallableProductList()
 		{
-			ArrayList installableProductlist = null;
+			ArrayList installableProductList = null;
 			try
 			{
 				WizardPanel panel = (WizardPanel)wizardPanels[0];
-				installableProductlist = panel.InstallableProductlist;
+				installableProductList = panel.InstallableProductList;
 			}
 			catch(Exception)
 			{
 			}
-			return installableProductlist;
+			return installableProductList;
 		}
 
 		public ArrayList GetSelectedInstallableProductList()

@@ -32,7 +32,7 @@ namespace Talrelor.DeploymentManager
         private System.Windows.Forms.Panel pnllImage;
         private System.Collections.ArrayList upgradableProductList;
         private System.Collections.ArrayList removableProductList;
-        private System.Collections.ArrayList installableProductlist;
+        private System.Collections.ArrayList installableProductList;
         private bool launchAutoLoader;
 
         public WizardPanel(string description, bool prev, bool next, bool finish, bool cancel)
@@ -85,7 +85,7 @@ namespace Talrelor.DeploymentManager
             // Installable products are looked up in the process's current directory, which need
             // not be the program's folder.
             string path = System.Environment.CurrentDirectory;
-            installableProductlist = p.GetInstallableProducts(path);
+            installableProductList = p.GetInstallableProducts(path);
             //for getting the Products to remove
             removableProductList = InstallerList.GetInstalledProducts();
             upgradableProductList = p.GetUpgradableProductList();
@@ -144,7 +144,7 @@ namespace Talrelor.DeploymentManager
             {
                 // A null list throws into the empty catch, leaving the later links hidden and the
                 // progress bar showing until the timer hides it.
-                if ((installableProductlist.Count > 0) || (upgradableProductList.Count > 0))
+                if ((installableProductList.Count > 0) || (upgradableProductList.Count > 0))
                 {
                     linkLabelInstall.Visible = true;
                     linkLabelInstall.Enabled = true;
@@ -270,9 +270,9 @@ namespace Talrelor.DeploymentManager
             get { return removableProductList; }
         }
 
-        public System.Collections.ArrayList InstallableProductlist
+        public System.Collections.ArrayList InstallableProductList
         {
-            get { return installableProductlist; }
+            get { return installableProductList; }
         }
 
         public bool LaunchAutoLoader
