@@ -261,10 +261,10 @@ namespace Talrelor.DeploymentManager
 		private void ExecuteCommandProc()
 		{
 			// 12-hour time with AM/PM, e.g. 2024/01/05 03:07:09 PM.
-			String SpliceMADate = "yyyy/MM/dd hh:mm:ss tt";
+			String logDateFormat = "yyyy/MM/dd hh:mm:ss tt";
 			System.DateTime startDate = System.DateTime.Now;
 
-			String logMessage = String.Format(Talrelor.DeploymentManager.Properties.Resources.LogAppStarted, Talrelor.DeploymentManager.Properties.Resources.AppName, startDate.ToString(SpliceMADate));
+			String logMessage = String.Format(Talrelor.DeploymentManager.Properties.Resources.LogAppStarted, Talrelor.DeploymentManager.Properties.Resources.AppName, startDate.ToString(logDateFormat));
 
 			FileUtil.WriteToLog(logMessage);
 			string messageOnError;
