@@ -262,10 +262,10 @@ namespace Talrelor.DeploymentManager {
                                     string silentInstallArgs = "/s /v\"/qn\"";
                                     // directoryPath is the folder the .msi came from, so the setup
                                     // program is looked up next to the package.
-                                    string silientInstaller = directoryPath + "\\" + setupExe;
+                                    string silentInstaller = directoryPath + "\\" + setupExe;
 
                                     product.Args = silentInstallArgs;
-                                    product.SetupPath = silientInstaller;
+                                    product.SetupPath = silentInstaller;
 
                                     // The same ProductCode with a different version is considered
                                     // again; only an exact code and version pair is skipped.
