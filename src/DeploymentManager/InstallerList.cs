@@ -360,9 +360,9 @@ namespace Talrelor.DeploymentManager {
                                     o.UninstallCommand = o.UninstallCommand.Replace("-l0x0409", string.Empty);
                                     o.UninstallCommand = o.UninstallCommand.Trim();
 
-                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
+                                    string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
 
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
+                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
                                     o.UninstallCommand = tempUninst[0];
 
                                     string stringArgument = tempUninst[1] + " /s";
@@ -371,20 +371,20 @@ namespace Talrelor.DeploymentManager {
                                     //We Append : .exe <Arguments> and z.Exe<spaces>/silent;
                                 }
                                 else if (o.UninstallCommand.ToUpper().Contains("MSIEXEC")) {
-                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
+                                    string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
                                     // The split finds ".exe" or ".EXE". For example,
                                     // "MsiExec.exe /X{code}" gives Args "/X{code} REMOVE=ALL /qn".
                                     // A command without either has no second element, so index 1
                                     // throws and ends the whole enumeration.
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
+                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
 
                                     o.UninstallCommand = tempUninst[0] + ".exe";
                                     string stringArgument = tempUninst[1] + " REMOVE=ALL /qn";
                                     o.Args = stringArgument.Trim();
                                 }
                                 else {
-                                    string[] trimBtweenUninstallAndArgs = { ".exe", ".EXE" };
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBtweenUninstallAndArgs, StringSplitOptions.None);
+                                    string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
+                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
                                     o.UninstallCommand = tempUninst[0] + ".exe";
                                     string stringArgument = tempUninst[1] + " /s";
                                     o.Args = stringArgument.Trim();
