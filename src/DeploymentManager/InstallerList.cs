@@ -339,55 +339,55 @@ namespace Talrelor.DeploymentManager {
                         string dispName = RegistryUtil.RegGetValue(root + subkeys[i], comments);
                         if (true == dispName.ToUpper().StartsWith("TALRELOR")) {
                             string productPath = root + subkeys[i];
-                            Product o = new Product();
-                            o.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
-                            o.ProductInstalledVersion = RegistryUtil.RegGetValue(productPath, "DisplayVersion");
-                            o.UninstallCommand = RegistryUtil.RegGetValue(productPath, "UninstallString");
+                            Product product = new Product();
+                            product.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
+                            product.ProductInstalledVersion = RegistryUtil.RegGetValue(productPath, "DisplayVersion");
+                            product.UninstallCommand = RegistryUtil.RegGetValue(productPath, "UninstallString");
                             // A key name without a braced code stands for itself.
-                            o.ProductCode = ParseProductCode(productPath);
+                            product.ProductCode = ParseProductCode(productPath);
 
                             //Check to see from UninstallCommand string whether this is running from temp folder
                             //or using msiexec for uninstall.
-                            if (o.UninstallCommand != "") {
+                            if (product.UninstallCommand != "") {
                                 // Quotes are removed first so that the split on ".exe" below finds
                                 // the executable. Args becomes the text after ".exe" plus " /s".
-                                if (o.UninstallCommand.Contains("runfromtemp")) {
+                                if (product.UninstallCommand.Contains("runfromtemp")) {
                                     //Case -1 Remove "
-                                    o.UninstallCommand = o.UninstallCommand.Replace("\"", "");
+                                    product.UninstallCommand = product.UninstallCommand.Replace("\"", "");
 
                                     //Case -2: Replace from z.exe /runfromtemp /l0x0409 to z.exe /clone_wait
-                                    o.UninstallCommand = o.UninstallCommand.Replace("-runfromtemp", "/clone_wait");
-                                    o.UninstallCommand = o.UninstallCommand.Replace("-l0x0409", string.Empty);
-                                    o.UninstallCommand = o.UninstallCommand.Trim();
+                                    product.UninstallCommand = product.UninstallCommand.Replace("-runfromtemp", "/clone_wait");
+                                    product.UninstallCommand = product.UninstallCommand.Replace("-l0x0409", string.Empty);
+                                    product.UninstallCommand = product.UninstallCommand.Trim();
 
                                     string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
 
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
-                                    o.UninstallCommand = tempUninst[0];
+                                    string[] tempUninst = product.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
+                                    product.UninstallCommand = tempUninst[0];
 
                                     string stringArgument = tempUninst[1] + " /s";
-                                    o.Args = stringArgument;
+                                    product.Args = stringArgument;
                                     //Case -3: Split the uninstall string, since we have to use exe trailing string, as argument
                                     //We Append : .exe <Arguments> and z.Exe<spaces>/silent;
                                 }
-                                else if (o.UninstallCommand.ToUpper().Contains("MSIEXEC")) {
+                                else if (product.UninstallCommand.ToUpper().Contains("MSIEXEC")) {
                                     string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
                                     // The split finds ".exe" or ".EXE". For example,
                                     // "MsiExec.exe /X{code}" gives Args "/X{code} REMOVE=ALL /qn".
                                     // A command without either has no second element, so index 1
                                     // throws and ends the whole enumeration.
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
+                                    string[] tempUninst = product.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
 
-                                    o.UninstallCommand = tempUninst[0] + ".exe";
+                                    product.UninstallCommand = tempUninst[0] + ".exe";
                                     string stringArgument = tempUninst[1] + " REMOVE=ALL /qn";
-                                    o.Args = stringArgument.Trim();
+                                    product.Args = stringArgument.Trim();
                                 }
                                 else {
                                     string[] trimBetweenUninstallAndArgs = { ".exe", ".EXE" };
-                                    string[] tempUninst = o.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
-                                    o.UninstallCommand = tempUninst[0] + ".exe";
+                                    string[] tempUninst = product.UninstallCommand.Split(trimBetweenUninstallAndArgs, StringSplitOptions.None);
+                                    product.UninstallCommand = tempUninst[0] + ".exe";
                                     string stringArgument = tempUninst[1] + " /s";
-                                    o.Args = stringArgument.Trim();
+                                    product.Args = stringArgument.Trim();
                                 }
                             }
 
@@ -402,7 +402,7 @@ namespace Talrelor.DeploymentManager {
                             }
 
                             if (false == isRegistryKeyPresent) {
-                                removableProductList.Add(o);
+                                removableProductList.Add(product);
                             }
                         }
                     }
