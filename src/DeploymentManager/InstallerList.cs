@@ -336,8 +336,8 @@ namespace Talrelor.DeploymentManager {
                         // Vendor entries are recognized by a Comments value starting with TALRELOR
                         // in any case. RegGetValue never returns null, so ToUpper needs no null
                         // check.
-                        string dispName = RegistryUtil.RegGetValue(root + subkeys[i], comments);
-                        if (true == dispName.ToUpper().StartsWith("TALRELOR")) {
+                        string commentValue = RegistryUtil.RegGetValue(root + subkeys[i], comments);
+                        if (true == commentValue.ToUpper().StartsWith("TALRELOR")) {
                             string productPath = root + subkeys[i];
                             Product product = new Product();
                             product.ProductDisplayName = RegistryUtil.RegGetValue(productPath, "DisplayName");
