@@ -506,9 +506,7 @@ namespace Talrelor.DeploymentManager {
 
             int len = (endindex - startindex) + 1;
 
-            string txtExpectedProductCode = regKeyInstall.Substring(startindex, len);
-
-            return txtExpectedProductCode;
+            return regKeyInstall.Substring(startindex, len);
         }
 
         private int CompareVersion(string availableVersion, string installedVersion) {
