@@ -184,14 +184,14 @@ namespace Talrelor.DeploymentManager {
                                 string mstPath = System.IO.Path.Combine(currentDirectoryInfo.FullName, mstFile);
 
                                 //Get EMS mode (EMS, MAC,MS).
-                                string temp = dbHandler.GetProperty("WAT_EMS");
+                                string emsMode = dbHandler.GetProperty("WAT_EMS");
                                 // userMode is only filled by the Utilities checks below; its starting
                                 // value is empty.
                                 string userMode = string.Empty;
                                 bool installable = false;
 
                                 //If not EMS or is EMS 
-                                if (temp == null || temp == string.Empty) {
+                                if (emsMode == null || emsMode == string.Empty) {
                                     // A package without WAT_EMS is offered in every mode.
                                     installable = true;
                                 }
@@ -201,13 +201,13 @@ namespace Talrelor.DeploymentManager {
                                     // offers the package only to MassLynx and to plain systems. A
                                     // value shorter than the index that gets read throws, and that
                                     // leaves this package out.
-                                    if (Utilities.IsEmpower(ref userMode) && temp[0] == '1') {
+                                    if (Utilities.IsEmpower(ref userMode) && emsMode[0] == '1') {
                                         installable = true;
                                     }
-                                    if (Utilities.IsMassLynx(ref userMode) && temp[1] == '1') {
+                                    if (Utilities.IsMassLynx(ref userMode) && emsMode[1] == '1') {
                                         installable = true;
                                     }
-                                    if (!Utilities.IsEmpower(ref userMode) && !Utilities.IsMassLynx(ref userMode) && temp[2] == '1') {
+                                    if (!Utilities.IsEmpower(ref userMode) && !Utilities.IsMassLynx(ref userMode) && emsMode[2] == '1') {
                                         installable = true;
                                     }
                                 }
