@@ -185,9 +185,9 @@ namespace Talrelor.DeploymentManager {
 
                                 //Get EMS mode (EMS, MAC,MS).
                                 string emsMode = dbHandler.GetProperty("WAT_EMS");
-                                // userMode is only filled by the Utilities checks below; its starting
+                                // binDirectory is only filled by the Utilities checks below; its starting
                                 // value is empty.
-                                string userMode = string.Empty;
+                                string binDirectory = string.Empty;
                                 bool installable = false;
 
                                 //If not EMS or is EMS 
@@ -201,13 +201,13 @@ namespace Talrelor.DeploymentManager {
                                     // offers the package only to MassLynx and to plain systems. A
                                     // value shorter than the index that gets read throws, and that
                                     // leaves this package out.
-                                    if (Utilities.IsEmpower(ref userMode) && emsMode[0] == '1') {
+                                    if (Utilities.IsEmpower(ref binDirectory) && emsMode[0] == '1') {
                                         installable = true;
                                     }
-                                    if (Utilities.IsMassLynx(ref userMode) && emsMode[1] == '1') {
+                                    if (Utilities.IsMassLynx(ref binDirectory) && emsMode[1] == '1') {
                                         installable = true;
                                     }
-                                    if (!Utilities.IsEmpower(ref userMode) && !Utilities.IsMassLynx(ref userMode) && emsMode[2] == '1') {
+                                    if (!Utilities.IsEmpower(ref binDirectory) && !Utilities.IsMassLynx(ref binDirectory) && emsMode[2] == '1') {
                                         installable = true;
                                     }
                                 }
