@@ -145,13 +145,13 @@ namespace Talrelor.DeploymentManager {
 
                             try {
                                 //Read filters for OS and MS Product to check if this product needs to be displayed on current OS.
-                                string filter = string.Empty;
+                                string empowerFolder = string.Empty;
 
                                 //Get Current Language Setting.
                                 string mstFile = "1033.mst";
                                 // In the Empower case only Japanese, Korean and Simplified Chinese get
                                 // their own transform; every other neutral culture uses 1033.mst.
-                                if (Utilities.IsEmpower(ref filter)) {
+                                if (Utilities.IsEmpower(ref empowerFolder)) {
                                     string lang = InitializeResources.NeutralCulture;
 
                                     switch (lang.ToUpper()) {
