@@ -86,8 +86,8 @@ namespace Talrelor.DeploymentManager
                 if (!ApplyLanguageCode(clp.Language))
                 {
                     // Otherwise use the language of the installed Empower setup version
-                    string version = string.Empty;
-                    if (Utilities.IsEmpower(ref version))
+                    string empowerFolder = string.Empty;
+                    if (Utilities.IsEmpower(ref empowerFolder))
                     {
                         using (Microsoft.Win32.RegistryKey eVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                             @"SOFTWARE\Talrelor\Empower", false))
