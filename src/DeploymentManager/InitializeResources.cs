@@ -89,14 +89,14 @@ namespace Talrelor.DeploymentManager
                     string empowerFolder = string.Empty;
                     if (Utilities.IsEmpower(ref empowerFolder))
                     {
-                        using (Microsoft.Win32.RegistryKey eVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                        using (Microsoft.Win32.RegistryKey empowerKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                             @"SOFTWARE\Talrelor\Empower", false))
                         {
-                            if (eVersion != null)
+                            if (empowerKey != null)
                             {
                                 // A missing value reads as an empty string, which matches no
                                 // suffix.
-                                string SetupVersion = (string)eVersion.GetValue(@"SetupVersion", string.Empty);
+                                string SetupVersion = (string)empowerKey.GetValue(@"SetupVersion", string.Empty);
                                 // Only the trailing suffix counts, for example a value ending in
                                 // "-K" gives ko and ko-KR.
                                 if (SetupVersion.EndsWith("-J"))
