@@ -110,10 +110,10 @@ namespace Talrelor.DeploymentManager {
         //Return exactly the same value as GetProperty call.
         public static string GetProductProperty(string package, string property) {
             MsiHandle msiHandle;
-            IntPtr intPtr;
+            IntPtr handle;
 
-            OpenPackage(package, out intPtr);
-            msiHandle = new MsiHandle(intPtr);
+            OpenPackage(package, out handle);
+            msiHandle = new MsiHandle(handle);
 
             int maxpath = Installer.MaxPathLength;
             StringBuilder sb = new StringBuilder(maxpath);
