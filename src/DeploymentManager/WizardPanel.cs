@@ -81,15 +81,15 @@ namespace Talrelor.DeploymentManager
         {
             InitializeResources.SetCulture();
             //for getting the Products to install
-            InstallerList p = new InstallerList();
+            InstallerList installerList = new InstallerList();
             // Installable products are looked up in the process's current directory, which need
             // not be the program's folder.
             string path = System.Environment.CurrentDirectory;
-            installableProductList = p.GetInstallableProducts(path);
+            installableProductList = installerList.GetInstallableProducts(path);
             //for getting the Products to remove
             removableProductList = InstallerList.GetInstalledProducts();
-            upgradableProductList = p.GetUpgradableProductList();
-            launchAutoLoader = p.LaunchAutoLoader;
+            upgradableProductList = installerList.GetUpgradableProductList();
+            launchAutoLoader = installerList.LaunchAutoLoader;
             // Called on the worker thread, after all three lists and the flag have been set.
             SearchCompleteCallBack();
         }
