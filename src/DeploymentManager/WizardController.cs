@@ -87,13 +87,13 @@ namespace Talrelor.DeploymentManager
 			// if panel has go to install link set up event handlers for click
 			if(panel.ShowLinkInstall)
 			{
-				WizardPanel p = pnl as WizardPanel;
+				WizardPanel welcomePanel = pnl as WizardPanel;
 				// The link handler runs before Wizard_NavigateNext, so the install or remove flag
 				// is already set on the next panel when the wizard moves there.
-				p.NavigateLinkLabelInstall.Click += Wizard_NavigateLinkLabelInstall;
-				p.NavigateLinkLabelInstall.Click += Wizard_NavigateNext;
-				p.NavigateLinkLabelRemove.Click += Wizard_NavigateLinkLabelRemove;
-				p.NavigateLinkLabelRemove.Click += Wizard_NavigateNext;
+				welcomePanel.NavigateLinkLabelInstall.Click += Wizard_NavigateLinkLabelInstall;
+				welcomePanel.NavigateLinkLabelInstall.Click += Wizard_NavigateNext;
+				welcomePanel.NavigateLinkLabelRemove.Click += Wizard_NavigateLinkLabelRemove;
+				welcomePanel.NavigateLinkLabelRemove.Click += Wizard_NavigateNext;
 			}
 		}
 
