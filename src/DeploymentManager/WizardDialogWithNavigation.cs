@@ -90,10 +90,10 @@ namespace Talrelor.DeploymentManager
 			{	
 				if(m.WParam.ToInt32()==629)
 				{
-					AboutBox ab = new AboutBox();
+					AboutBox aboutBox = new AboutBox();
 					// The box is modeless and created anew each time, so choosing the item twice
 					// opens two about boxes.
-					ab.Show();
+					aboutBox.Show();
 				}
 			}			
 
