@@ -75,7 +75,7 @@ namespace Talrelor.DeploymentManager
 			int hmenu = GetSystemMenu(this.Handle.ToInt32(), 0);
 			AppendMenu(hmenu, 0xA00, 0, null); // separate
 			// The item id 629 must match the id WndProc checks; change both together.
-			AppendMenu(hmenu, 0, (int)629, "About DM");
+			AppendMenu(hmenu, 0, 629, "About DM");
 		}
 
 		/// <summary>
