@@ -252,7 +252,6 @@ namespace Talrelor.DeploymentManager
         public static void StartService(string svcName)
         {
             ServiceController[] allSvcs;
-            string svcFindString = svcName;
 
             try
             {
@@ -261,7 +260,7 @@ namespace Talrelor.DeploymentManager
                 {
                     // Names are compared case-insensitively. A service that is already running is
                     // left alone.
-                    if (svc.ServiceName.ToUpper() == svcFindString.ToUpper() && svc.Status != ServiceControllerStatus.Running)
+                    if (svc.ServiceName.ToUpper() == svcName.ToUpper() && svc.Status != ServiceControllerStatus.Running)
                     {
                         svc.Start();
                         // A service that does not report Running within the service manager's
@@ -286,7 +285,6 @@ namespace Talrelor.DeploymentManager
         {
             bool ret = false;
             ServiceController[] allSvcs;
-            string svcFindString = svcName;
 
             try
             {
@@ -295,7 +293,7 @@ namespace Talrelor.DeploymentManager
                 {
                     // Returns true only when this call stopped a running service. A service that
                     // was already stopped gives false, so the caller will not restart it.
-                    if (svc.ServiceName.ToUpper() == svcFindString.ToUpper() && svc.Status == ServiceControllerStatus.Running)
+                    if (svc.ServiceName.ToUpper() == svcName.ToUpper() && svc.Status == ServiceControllerStatus.Running)
                     {
                         svc.Stop();
                         svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
@@ -346,14 +344,13 @@ namespace Talrelor.DeploymentManager
             bool foundService = false;
 
             ServiceController[] allSvcs;
-            string svcFindString = svcName;
 
             try
             {
                 allSvcs = ServiceController.GetServices();
                 foreach (ServiceController svc in allSvcs)
                 {
-                    if (svc.ServiceName.ToUpper() == svcFindString.ToUpper())
+                    if (svc.ServiceName.ToUpper() == svcName.ToUpper())
                     {
                         foundService = true;
                     }
