@@ -37,15 +37,15 @@ namespace Talrelor.DeploymentManager
 
             // Empower counts as installed only if BinDirectory is set and Empower.exe exists
             // there. empowerBinDir is filled even when the file is absent.
-            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Talrelor\Empower", false))
+            using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Talrelor\Empower", false))
             {
-                if (k == null)
+                if (regKey == null)
                 {
                     retVal = false;
                 }
                 else
                 {
-                    path = (string)k.GetValue("BinDirectory");
+                    path = (string)regKey.GetValue("BinDirectory");
 
                     if (path == string.Empty)
                     {
@@ -56,7 +56,7 @@ namespace Talrelor.DeploymentManager
                         empowerBinDir = path;
                     }
 
-                    k.Close();
+                    regKey.Close();
                 }
             }
 
@@ -87,11 +87,11 @@ namespace Talrelor.DeploymentManager
 
             // MassLynx counts as installed only when InletKernel.exe exists in the directory named
             // by the Mlynx value.
-            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Micromass", false))
+            using (Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Micromass", false))
             {
-                if (k != null)
+                if (regKey != null)
                 {
-                    path = (string)k.GetValue("Mlynx");
+                    path = (string)regKey.GetValue("Mlynx");
 
                     if (path == string.Empty)
                     {
@@ -102,7 +102,7 @@ namespace Talrelor.DeploymentManager
                         massLynxBinDir = path;
                     }
 
-                    k.Close();
+                    regKey.Close();
                 }
             }
 
