@@ -30,10 +30,10 @@ namespace Talrelor.DeploymentManager {
             bool retVal = false;
             try {
                 // Opens read-only under HKLM; key is a path relative to the hive.
-                RegistryKey r = Registry.LocalMachine.OpenSubKey(key);
-                if (r != null) {
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key);
+                if (regKey != null) {
                     retVal = true;
-                    r.Close();
+                    regKey.Close();
                 }
                 else {
                     retVal = false;
@@ -53,19 +53,19 @@ namespace Talrelor.DeploymentManager {
         /// <returns>true if present else false.</returns>
         public static bool RegKeyExist(string HK, string key) {
             bool retVal = false;
-            RegistryKey r = null;
+            RegistryKey regKey = null;
 
             try {
                 // HK must be exactly "HKLM" or "HKCU", with that case; any other value returns
                 // false.
                 if (HK == "HKLM")
-                    r = Registry.LocalMachine.OpenSubKey(key);
+                    regKey = Registry.LocalMachine.OpenSubKey(key);
                 if (HK == "HKCU")
-                    r = Registry.CurrentUser.OpenSubKey(key);
+                    regKey = Registry.CurrentUser.OpenSubKey(key);
 
-                if (r != null) {
+                if (regKey != null) {
                     retVal = true;
-                    r.Close();
+                    regKey.Close();
                 }
                 else {
                     retVal = false;
@@ -89,12 +89,12 @@ namespace Talrelor.DeploymentManager {
             string result = "";
 
             try {
-                RegistryKey r = Registry.LocalMachine.OpenSubKey(root);
-                if (null != r) {
-                    if (r.GetValue(sub) != null) {
-                        result = r.GetValue(sub).ToString();
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(root);
+                if (null != regKey) {
+                    if (regKey.GetValue(sub) != null) {
+                        result = regKey.GetValue(sub).ToString();
                     }
-                    r.Close();
+                    regKey.Close();
                 }
             }
             catch (SystemException e) {
@@ -110,10 +110,10 @@ namespace Talrelor.DeploymentManager {
         /// <param name="root">subkey from which to get the other subkeys.</param>
         /// <returns>Array of subkey strings.</returns>
         public static string[] RegGetSubKeyNames(string root) {
-            // There is no catch here: a missing key leaves r null, and the exception reaches the
+            // There is no catch here: a missing key leaves regKey null, and the exception reaches the
             // caller.
-            using (RegistryKey r = Registry.LocalMachine.OpenSubKey(root)) {
-                return r.GetSubKeyNames();
+            using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(root)) {
+                return regKey.GetSubKeyNames();
             }
         }
         #endregion
