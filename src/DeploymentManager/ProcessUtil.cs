@@ -34,26 +34,26 @@ namespace Talrelor.DeploymentManager {
             // A process that itself exits with -1 cannot be told apart from a failure to start.
             int retVal = 0;
             try {
-                Process p = new Process();
-                p.StartInfo.FileName = fileName;
-                p.StartInfo.Arguments = arguments;
+                Process process = new Process();
+                process.StartInfo.FileName = fileName;
+                process.StartInfo.Arguments = arguments;
                 // Redirecting output requires UseShellExecute false, so fileName must be an
                 // executable; documents and packages are not opened through file association.
-                p.StartInfo.UseShellExecute = false;
+                process.StartInfo.UseShellExecute = false;
 
                 //Redirect Standard Output and StandardError
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.RedirectStandardError = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.RedirectStandardError = true;
 
-                p.Start();
+                process.Start();
                 // The redirected output is read as it comes, so a child that writes more than
                 // the pipe holds does not block on it.
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                p.WaitForExit();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit();
 
-                retVal = p.ExitCode;
-                p.Close();
+                retVal = process.ExitCode;
+                process.Close();
             }
             catch (SystemException) {
                 retVal = -1;
@@ -65,26 +65,26 @@ namespace Talrelor.DeploymentManager {
         public static int CreateProcess(string fileName, string arguments, bool wait) {
             int retVal = 0;
             try {
-                Process p = new Process();
-                p.StartInfo.FileName = fileName;
-                p.StartInfo.Arguments = arguments;
-                p.StartInfo.UseShellExecute = false;
+                Process process = new Process();
+                process.StartInfo.FileName = fileName;
+                process.StartInfo.Arguments = arguments;
+                process.StartInfo.UseShellExecute = false;
 
                 //Redirect Standard Output and StandardError
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.RedirectStandardError = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.RedirectStandardError = true;
 
-                p.Start();
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 if (true == wait) {
-                    p.WaitForExit();
+                    process.WaitForExit();
                 }
 
                 // Without waiting there is no exit code yet; a started process counts as success.
-                retVal = wait ? p.ExitCode : 0;
-                p.Close();
+                retVal = wait ? process.ExitCode : 0;
+                process.Close();
             }
             catch (SystemException) {
                 retVal = -1;
