@@ -563,27 +563,27 @@ namespace Talrelor.DeploymentManager
 				buttonStop.Enabled = false;
 			}
 		}
-		private void ShowProcessingList(int index, bool flip)
+		private void ShowProcessingList(int index, bool completed)
 		{
 			if (listViewProducts.InvokeRequired) 
 			{
 				// Marshals to the UI thread. The worker blocks until the row is updated, so the
 				// row shows processing before the setup starts.
-				listViewProducts.Invoke(this.showProcessingListDelegate, new object[] { index, flip });
+				listViewProducts.Invoke(this.showProcessingListDelegate, new object[] { index, completed });
 			} 
 			else 
 			{
-				ShowProcessingListProc(index, flip);
+				ShowProcessingListProc(index, completed);
 			}
 		}
 		/// <summary>
 		/// Marks one list row by its position in the list view. Rows were added in the order the
 		/// worker walks the products (install, then upgrade, then remove, selected ones only), so
-		/// index must be counted the same way. flip false shows the row as processing (bold,
-		/// arrow). flip true shows it as completed (regular, checkmark). A set error flag overrides
+		/// index must be counted the same way. completed false shows the row as processing (bold,
+		/// arrow). completed true shows it as completed (regular, checkmark). A set error flag overrides
 		/// either with the failed icon.
 		/// </summary>
-		private void ShowProcessingListProc(int index, bool flip)
+		private void ShowProcessingListProc(int index, bool completed)
 		{
 			try 
 			{
@@ -597,7 +597,7 @@ namespace Talrelor.DeploymentManager
 					labelAction.Text = Talrelor.DeploymentManager.Properties.Resources.Installing;
 				}
 
-				if (flip) 
+				if (completed) 
 				{
 					listViewProducts.Items[index].ForeColor = SystemColors.InfoText;
 					listViewProducts.Items[index].Font = new Font(this.listViewProducts.Font.FontFamily.Name, this.listViewProducts.Font.Size, FontStyle.Regular);
@@ -754,7 +754,7 @@ namespace Talrelor.DeploymentManager
 		#endregion
 
 		#region Delegate
-		private delegate void ShowProcessingListDelegate(int index, bool flip);
+		private delegate void ShowProcessingListDelegate(int index, bool completed);
 		private delegate void UpdateProgressBarDelegate();
 		private delegate void DisableStopButtonDelegate(bool finish);
 		#endregion
