@@ -1614,10 +1614,7 @@ namespace Talrelor.Deployment
 
                     if (SilentLogExit(installInfo, appCount))
                     {
-                        if (notInstalled)
-                        {
-                            RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
-                        }
+                        RestoreProgramFilesDir(notInstalled, programFilesDir);
 
                         return;
                     }
@@ -1771,10 +1768,7 @@ namespace Talrelor.Deployment
                                             // saved ProgramFilesDir is written back, and the
                                             // completion handler still runs and reports the
                                             // failure count.
-                                            if (notInstalled)
-                                            {
-                                                RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
-                                            }
+                                            RestoreProgramFilesDir(notInstalled, programFilesDir);
 
                                             return;
                                         }
@@ -1790,10 +1784,7 @@ namespace Talrelor.Deployment
                             Console.WriteLine(exp);
                             NumberOfFailures = NumberOfFailures + 1;
 
-                            if (notInstalled)
-                            {
-                                RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
-                            }
+                            RestoreProgramFilesDir(notInstalled, programFilesDir);
 
                             return;
                         }
@@ -2734,9 +2725,10 @@ namespace Talrelor.Deployment
                 Logger.WriteToErrorLog(exp.Message);
                 NumberOfFailures = NumberOfFailures + 1;
 
-                if (notInstalled && !string.IsNullOrEmpty(programFilesDir))
+                // The exception can come before the value was saved; then there is nothing to restore.
+                if (!string.IsNullOrEmpty(programFilesDir))
                 {
-                    RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+                    RestoreProgramFilesDir(notInstalled, programFilesDir);
                 }
 
                 Logger.CloseLogFile();
@@ -3283,6 +3275,18 @@ namespace Talrelor.Deployment
             }
 
             return exitCode;
+        }
+
+        /// <summary>
+        /// Writes back the ProgramFilesDir value saved before the installs. It was changed only
+        /// when neither Empower nor MassLynx is present (notInstalled).
+        /// </summary>
+        private static void RestoreProgramFilesDir(bool notInstalled, string programFilesDir)
+        {
+            if (notInstalled)
+            {
+                RegistryUtil.RegSetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion", "ProgramFilesDir", programFilesDir);
+            }
         }
 
         public static void PreventDeleteMst(Product product)
